@@ -1,0 +1,14 @@
+namespace JALVAVEL.QueryEngine
+{
+    public enum ExpressionFunction
+    {
+        Average,
+        Concatenation,
+        Count,
+        First,
+        Last,
+        Min,
+        Max,
+        Sum
+    }
+}

@@ -1,0 +1,11 @@
+namespace JALVAVEL.QueryEngine
+{
+    public enum QueryMode
+    {
+        PreViewMode,
+        EditMode,
+        ReportMode,
+        ExpMode,
+        Distinct
+    }
+}

@@ -1,0 +1,8 @@
+namespace JALVAVEL.QueryEngine
+{
+    public enum SPFilterCompositionLogicalOperator
+    {
+        And,
+        Or
+    }
+}

@@ -1,0 +1,9 @@
+namespace JALVAVEL.QueryEngine
+{
+    public enum SPSortOrder
+    {
+        None,
+        Ascending,
+        Descending
+    }
+}
