@@ -1574,7 +1574,7 @@ namespace JALVAVEL.QueryEngine
         /// </summary>
         public bool isMSSNtextField(string sFieldName, string sEntityNumber)
         {
-            if (!SqlExecuter.Instance.ConnectionInfo.DBMS.Equals(DatabaseType.MSSql))
+            if (!SqlExecuter.Instance.ConnectionInfo.DBMS.Equals(DatabaseType.SQLServer))
             {
                 return false;
             }

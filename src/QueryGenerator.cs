@@ -250,7 +250,7 @@ namespace JALVAVEL.QueryEngine
         {
             SPAttribut oNewAttribut = null;
             List<SPAttribut> _returnList = new List<SPAttribut>();
-            List<SPAttribut> oEntityIndexList = DataPileHelper.Instance.GetEntityIndexList(oPQueryNode.ENTITY);
+            ObservableCollection<SPAttribut> oEntityIndexList = DataPileHelper.Instance.GetEntityIndexList(oPQueryNode.ENTITY);
 
             foreach (SPAttribut item in oEntityIndexList)
             {
@@ -861,7 +861,7 @@ namespace JALVAVEL.QueryEngine
 
                 if (item.QueryNode.ExcludeEmptyRow)
                 {
-                    List<SPAttribut> oEntityIndexList = DataPileHelper.Instance.GetEntityIndexList(item.QueryNode.ENTITY);
+                    ObservableCollection<SPAttribut> oEntityIndexList = DataPileHelper.Instance.GetEntityIndexList(item.QueryNode.ENTITY);
 
                     foreach (SPAttribut oItem in oEntityIndexList)
                     {
@@ -1220,7 +1220,7 @@ namespace JALVAVEL.QueryEngine
                     switch (SqlExecuter.Instance.ConnectionInfo.DBMS)
                     {
                         case DatabaseType.Oracle:
-                        case DatabaseType.MSSQLExpress:
+                        case DatabaseType.SQLServer:
                             {
                                 switch (item.Value.SortOrder)
                                 {
@@ -1590,7 +1590,7 @@ namespace JALVAVEL.QueryEngine
                oSPQueryNode.REL_NUMBER = RowData.REL_NUMBER;
                oSPQueryNode.ENTITY = RowData.SOURCE_ENTITY;
                oSPQueryNode.ENTITY_NAME = DataPileHelper.Instance.GetEntityName(oSPQueryNode.ENTITY);
-               List<SPAttribut> oEntityIndexList = DataPileHelper.Instance.GetEntityIndexList(oSPQueryNode.ENTITY);
+               ObservableCollection<SPAttribut> oEntityIndexList = DataPileHelper.Instance.GetEntityIndexList(oSPQueryNode.ENTITY);
 
                foreach (SPAttribut item in oEntityIndexList)
                {
@@ -1636,7 +1636,7 @@ namespace JALVAVEL.QueryEngine
                oSPQueryNode.ENTITY = RowData.DEST_ENTITY;
                oSPQueryNode.ENTITY_NAME = DataPileHelper.Instance.GetEntityName(oSPQueryNode.ENTITY);
 
-               List<SPAttribut> oEntityIndexList = DataPileHelper.Instance.GetEntityIndexList(oSPQueryNode.ENTITY);
+               ObservableCollection<SPAttribut> oEntityIndexList = DataPileHelper.Instance.GetEntityIndexList(oSPQueryNode.ENTITY);
 
                foreach (SPAttribut item in oEntityIndexList)
                {

@@ -6,6 +6,7 @@ namespace JALVAVEL.QueryEngine
         EditMode,
         ReportMode,
         ExpMode,
-        Distinct
+        Distinct,
+        FirstMode
     }
 }

@@ -198,18 +198,18 @@ namespace JALVAVEL.QueryEngine
                 return FilterAttributeType.Number;
             }
 
-            // "D" here maps to Date, whereas AttributeType maps "D" to Decimal; Decimal is already
-            // caught as Number above only if that letter is not listed below.
+            // The letters are read as AttributeType reads them: "T" a date, "H" a date-time, "D"
+            // a decimal.
             switch (ATTRIBUTIONTYPE.Substring(0, 1))
             {
                 case "T":
-                    return FilterAttributeType.Time;
+                    return FilterAttributeType.Date;
 
                 case "H":
-                    return FilterAttributeType.Datetime;
+                    return FilterAttributeType.Timestamp;
 
                 case "D":
-                    return FilterAttributeType.Date;
+                    return FilterAttributeType.Decimal;
             }
 
             return FilterAttributeType.Text;
@@ -252,22 +252,22 @@ namespace JALVAVEL.QueryEngine
         #region Dependency Properties
 
         public static readonly DependencyProperty IsReadOnlyProperty =
-            DependencyProperty.Register("IsReadOnly", typeof(bool), typeof(SPAttribut));
+            DependencyProperty.Register("IsReadOnly", typeof(bool), typeof(SPAttribut), new PropertyMetadata(false));
 
         public static readonly DependencyProperty SortOrderProperty =
             DependencyProperty.Register("SortOrder", typeof(SPSortOrder), typeof(SPAttribut), new PropertyMetadata(SPSortOrder.None, OnPropertyChange));
 
         public static readonly DependencyProperty SortIndexProperty =
-            DependencyProperty.Register("SortIndex", typeof(string), typeof(SPAttribut));
+            DependencyProperty.Register("SortIndex", typeof(string), typeof(SPAttribut), new PropertyMetadata(string.Empty));
 
         public static readonly DependencyProperty SortSubStartProperty =
-            DependencyProperty.Register("SortSubStart", typeof(string), typeof(SPAttribut));
+            DependencyProperty.Register("SortSubStart", typeof(string), typeof(SPAttribut), new PropertyMetadata(string.Empty));
 
         public static readonly DependencyProperty SortSubLenProperty =
-            DependencyProperty.Register("SortSubLength", typeof(string), typeof(SPAttribut));
+            DependencyProperty.Register("SortSubLength", typeof(string), typeof(SPAttribut), new PropertyMetadata(string.Empty));
 
         public static readonly DependencyProperty SequenceProperty =
-            DependencyProperty.Register("Sequence", typeof(int), typeof(SPAttribut));
+            DependencyProperty.Register("Sequence", typeof(int), typeof(SPAttribut), new PropertyMetadata(0));
 
         public static readonly DependencyProperty ExpressionTxtProperty =
     DependencyProperty.Register("ExpressionTxt", typeof(string), typeof(SPAttribut));

@@ -2,17 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using JALVAVEL.Info.Common;
-using JALVAVEL.Info.Controllers;
-using JALVAVEL.Info.Utility;
-using JALVAVEL.Info.Utils;
-using Melradex.DataModel.Entities;
-using Melradex.QueryEngine.DataModel;
-using Melradex.Services;
-using Melradex.Services.Contracts.Query;
-using Melradex.Services.Utils;
-using Melradex.Shared.DataConnection;
-using SPQueryObject;
+using Spi.Services.Contracts.Query;
+using Spi.Shared.DataConnection;
 
 namespace JALVAVEL.QueryEngine.Utils
 {
