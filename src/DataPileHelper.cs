@@ -71,7 +71,7 @@ namespace JALVAVEL.QueryEngine
 
         /// <summary>
         /// A fresh empty DataSet always follows, so table lookups by name stay non-null-safe. The
-        /// cached item list is reset so GetItemsList rebuilds it.
+        /// cached item list and the dictionary caches are reset so their getters read them again.
         /// </summary>
         public void ClearBuffer()
         {
@@ -82,6 +82,15 @@ namespace JALVAVEL.QueryEngine
             }
             mdSPDataSet = new DataSet();
             _oSPItems = null;
+            _entities.Clear();
+            _attributes.Clear();
+            _items.Clear();
+            _itemAttributions.Clear();
+            _uniqueAtts.Clear();
+            _relationshipsBySourceDest.Clear();
+            _relationshipsByRel.Clear();
+            _filteredRelationship.Clear();
+            _lookupDictionary.Clear();
         }
 
         #endregion
@@ -280,6 +289,7 @@ namespace JALVAVEL.QueryEngine
         private OrmRecord GetLookupTableById(int key)
         {
             OrmRecord lookupRecord = null;
+            PopulateDataPileLookup();
             if (_lookupDictionary.ContainsKey(key))
             {
                 _lookupDictionary.TryGetValue(key, out lookupRecord);
@@ -469,9 +479,8 @@ namespace JALVAVEL.QueryEngine
         #endregion
 
         /// <summary>
-        /// A connection change discards the cached DataSet and item list, then reloads. The
-        /// dictionary caches (entities, attributes, relationships and others) are not cleared, so
-        /// they keep data from the previous connection.
+        /// A connection change discards the cached DataSet, item list and dictionary caches, then
+        /// reloads.
         /// </summary>
         private void Instance_ConnectionChanged()
         {
@@ -588,6 +597,7 @@ namespace JALVAVEL.QueryEngine
             }
             catch (Exception ex)
             {
+                oSPItem = null;
                 mdLastErrorMsg = ex.Message;
             }
             return oSPItem;
@@ -1261,8 +1271,8 @@ namespace JALVAVEL.QueryEngine
         }
 
         /// <summary>
-        /// The match compares the record value to a string with Equals, so a numeric column never
-        /// matches. The null result then throws and is logged.
+        /// The record value is compared as text. With no match the null result throws and is
+        /// logged.
         /// </summary>
         public string GetAttributionIDByAttributeID(string AttributeID)
         {
@@ -1270,7 +1280,7 @@ namespace JALVAVEL.QueryEngine
             try
             {
                 var attributeNumber = UniqueAtts.Values.ElementAt(0).Schema.IndexOf("ATTRIBUTE_NUMBER");
-                retVal = UniqueAtts.Values.FirstOrDefault(x => x[attributeNumber].Equals(AttributeID))["ID"].ToString();
+                retVal = UniqueAtts.Values.FirstOrDefault(x => x[attributeNumber].ToString().Equals(AttributeID))["ID"].ToString();
             }
             catch (Exception ex)
             {

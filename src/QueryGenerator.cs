@@ -290,7 +290,7 @@ namespace JALVAVEL.QueryEngine
                 {
                     ((_oItemTreeNodeDictionary[GetXMLAttributeValue(oXmlModel, "UniqID")]) as SPQueryTreeNode).QueryNode.OrderByPKs = true;
                 }
-                if (GetXMLAttributeValue(oXmlModel, "ExcludeEmptyRows").Equals("True"))
+                if (GetXMLAttributeValue(oXmlModel, "ExcludeEmptyRows").Equals("True", StringComparison.OrdinalIgnoreCase))
                 {
                     ((_oItemTreeNodeDictionary[GetXMLAttributeValue(oXmlModel, "UniqID")]) as SPQueryTreeNode).QueryNode.ExcludeEmptyRow = true;
                 }
@@ -1692,7 +1692,8 @@ namespace JALVAVEL.QueryEngine
                     oFilteredRel.RelationshipID = _tmpAttRow["RelationshipID"].ToString();
                     oFilteredRel.Relationship = DataPileHelper.Instance.GetRelationByID(int.Parse(oFilteredRel.RelationshipID));
 
-                    oFilteredRel.ItemID = _tmpAttRow["ItemID"].ToString();
+                    // The row names the filtered item; the joins compare its entity.
+                    oFilteredRel.ItemID = DataPileHelper.Instance.GetSourceTable(Convert.ToInt32(_tmpAttRow["ItemID"]));
                     oFilteredRel.AttributeID = _tmpAttRow["AttributeID"].ToString();
 
                     // An AttributeValue of the form "op;value" supplies its own operator, e.g.

@@ -75,10 +75,10 @@ namespace JALVAVEL.QueryEngine
             {
                 foreach (SPAttribut att in SPAttributs)
                 {
-                    // This sets the link on the source attribute before cloning, so both the
-                    // original and the copy point at the new item's unique ID.
-                    att.ITEMUniqID = oSPItem.ItemUniqID;
-                    oSPItem.SPAttributs.Add(att.Clone());
+                    // Only the copied attribute points at the new item's unique ID.
+                    SPAttribut oClone = att.Clone();
+                    oClone.ITEMUniqID = oSPItem.ItemUniqID;
+                    oSPItem.SPAttributs.Add(oClone);
                 }
             }
             return oSPItem;

@@ -178,7 +178,7 @@ namespace JALVAVEL.QueryEngine
                 }
                 // At most one item type may exclude empty rows; a second one aborts the query. The
                 // attribute is required, since a missing one throws.
-                if (oXmlElementItem.GetAttributeNode("ExcludeEmptyRows").Value.Equals("true"))
+                if (oXmlElementItem.GetAttributeNode("ExcludeEmptyRows").Value.Equals("true", StringComparison.OrdinalIgnoreCase))
                 {
                     if (lEmyCount > 0)
                     {
@@ -212,7 +212,7 @@ namespace JALVAVEL.QueryEngine
                     }
                     else
                     {
-                        oSPAttribut = DataPileHelper.Instance.GetAttributionByID(Convert.ToInt32(atID), true);
+                        oSPAttribut = DataPileHelper.Instance.GetAttributionByID(Convert.ToInt32(atID));
                     }
                     // The mixed lookup flag is only read from the XML in edit mode and is set on
                     // the metadata attribute object itself.
@@ -252,9 +252,11 @@ namespace JALVAVEL.QueryEngine
                                 Value));
                 if (idRel.Equals("E"))
                 {
-                    // Takes the first relationship found between the two tables; an empty list
-                    // throws here, before the ID check.
-                    idRel = DataPileHelper.Instance.GetSourceDestRelation(sou, dest)[0].ID;
+                    // Takes the first relationship found between the two item types; with none the
+                    // ID is null and the check below reports it.
+                    idRel = DataPileHelper.Instance.GetSourceDestRelation(
+                        itypeDic[oHmlElementRel.GetAttributeNode("Source_UniqID").Value].GetAttributeNode("ItemID").Value,
+                        itypeDic[oHmlElementRel.GetAttributeNode("Destination_UniqID").Value].GetAttributeNode("ItemID").Value).Select(x => x.ID).FirstOrDefault();
                     if (string.IsNullOrEmpty(idRel) || idRel.Equals("0"))
                     {
                         throw new SPQueryBuilderExption(" : No relationship exists between Item Type  " + sou + ":" +
