@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using System.Linq;
-using System.Text.RegularExpressions;
 using JALVAVEL.QueryEngine;
 using SP.QueryObject;
 using Spi.Shared.DataConnection;
@@ -12,11 +11,6 @@ namespace JALVAVEL.QueryEngine.Tests
     public class QueryEngineTests
     {
         private const string Line = "LINE0000001", Pipe = "PIPE0000001", Pipe2 = "PIPE0000002", Plant = "PLNT0000001";
-
-        private static string Flat(string sql)
-        {
-            return Regex.Replace(sql, @"\s+", " ").Trim();
-        }
 
         private static string PipeQuery(string attributes, string flags = Flags)
         {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using JALVAVEL.QueryEngine;
 using Mono.Data.Sqlite;
 using SP.QueryObject;
@@ -85,6 +86,14 @@ namespace JALVAVEL.QueryEngine.Tests
                 }
             }
             return rows;
+        }
+
+        /// <summary>
+        /// The SQL on one line, each run of white space one blank.
+        /// </summary>
+        public static string Flat(string sql)
+        {
+            return Regex.Replace(sql, @"\s+", " ").Trim();
         }
 
         public static void Execute(string sql)
