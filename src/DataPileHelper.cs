@@ -37,7 +37,8 @@ namespace JALVAVEL.QueryEngine
         /// <summary>
         /// The constructor is private, so the only instance is created through Instance. If the
         /// connection is down at construction time, nothing loads until ConnectionChanged fires. If
-        /// creating the OrmExecuter fails, the error is swallowed and InitDataPileSet does nothing.
+        /// creating the OrmExecuter fails, the error is kept in mdLastErrorMsg and InitDataPileSet
+        /// does nothing.
         /// </summary>
         private DataPileHelper()
         {
@@ -50,8 +51,9 @@ namespace JALVAVEL.QueryEngine
                 {
                     _OrmExecuter = new OrmExecuter();
                 }
-                catch
+                catch (Exception ex)
                 {
+                    mdLastErrorMsg = ex.Message;
                 }
                 InitDataPileSet();
             }
@@ -173,8 +175,8 @@ namespace JALVAVEL.QueryEngine
 
         /// <summary>
         /// SOURCE_CORATT and DEST_CORATT are comma-separated attribute numbers, possibly with a
-        /// trailing comma. For "5,7," the trailing comma is trimmed first, giving {5,7}. An empty
-        /// or null column makes Convert.ToInt32 throw on the empty piece.
+        /// trailing comma. For "5,7," the empty piece is skipped, giving {5,7}. An empty or null
+        /// column, from a relationship without correlated attributes, gives no attributes.
         /// </summary>
         private SPRelation MakeRelationFromRow(OrmRecord value)
         {
@@ -185,14 +187,14 @@ namespace JALVAVEL.QueryEngine
             spRelation.SOURCE_CORATT = value["Source_coratt"].ToString();
 
             HashSet<int> SourceAttributes = new HashSet<int>();
-            foreach (string sourceCorAttID in spRelation.SOURCE_CORATT.TrimEnd(',').Split(','))
+            foreach (string sourceCorAttID in spRelation.SOURCE_CORATT.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 SourceAttributes.Add(Convert.ToInt32(sourceCorAttID));
             }
 
             spRelation.DEST_CORATT = value["dest_coratt"].ToString();
             HashSet<int> DestAttributes = new HashSet<int>();
-            foreach (string destCorAttID in spRelation.DEST_CORATT.TrimEnd(',').Split(','))
+            foreach (string destCorAttID in spRelation.DEST_CORATT.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 DestAttributes.Add(Convert.ToInt32(destCorAttID));
             }
@@ -201,8 +203,8 @@ namespace JALVAVEL.QueryEngine
             // constructed would recurse into a new instance.
             spRelation.SOURCE_ENTITY_NAME = Instance.GetEntityName(spRelation.SOURCE_ENTITY);
             spRelation.DEST_ENTITY_NAME = Instance.GetEntityName(spRelation.DEST_ENTITY);
-            spRelation.SOURCE_CORATT_NAMES = Instance.GetAttrNameByCorAtt(spRelation.SOURCE_CORATT).TrimEnd(',').Split(',');
-            spRelation.DEST_CORATT_NAMES = Instance.GetAttrNameByCorAtt(spRelation.DEST_CORATT).TrimEnd(',').Split(',');
+            spRelation.SOURCE_CORATT_NAMES = (Instance.GetAttrNameByCorAtt(spRelation.SOURCE_CORATT) ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+            spRelation.DEST_CORATT_NAMES = (Instance.GetAttrNameByCorAtt(spRelation.DEST_CORATT) ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             spRelation.DestAttributes = DestAttributes;
             spRelation.SourceAttributes = SourceAttributes;
             return spRelation;
@@ -356,19 +358,26 @@ namespace JALVAVEL.QueryEngine
 
         /// <summary>
         /// Every row is handed to the callback with the value of keyName. The dictionary callbacks
-        /// use Add, so a duplicate key throws out of the getter and leaves the cache partly filled.
+        /// use Add, so a duplicate key throws out of the getter and leaves the cache partly filled;
+        /// the command is disposed either way.
         /// </summary>
         private void PopulateDataPileDictionary(string tableName, string keyName, Func<object, OrmRecord, bool> addToDictionary)
         {
             IOrmCommandEnumerable tbl_data = GetCommandQuery(tableName);
             if (tbl_data != null)
             {
-                foreach (OrmRecord row in tbl_data)
+                try
                 {
-                    var value = row[keyName];
-                    addToDictionary(value, row);
+                    foreach (OrmRecord row in tbl_data)
+                    {
+                        var value = row[keyName];
+                        addToDictionary(value, row);
+                    }
                 }
-                tbl_data.Dispose();
+                finally
+                {
+                    tbl_data.Dispose();
+                }
             }
         }
 
@@ -378,7 +387,7 @@ namespace JALVAVEL.QueryEngine
 
         /// <summary>
         /// A query that returns no rows adds no table. Callers then see the table as still missing
-        /// and query again on every call. On that early return the enumerable is not disposed.
+        /// and query again on every call.
         /// </summary>
         private void PopulateDataPileSet(string sName)
         {
@@ -388,6 +397,7 @@ namespace JALVAVEL.QueryEngine
             DataTable tb = tbl_data.GetDataTable();
             if (tb.Rows.Count == 0)
             {
+                tbl_data.Dispose();
                 return;
             }
             tb.CaseSensitive = false;
@@ -1113,7 +1123,7 @@ namespace JALVAVEL.QueryEngine
             string retVal = null;
             if (!string.IsNullOrEmpty(sCorAtt))
             {
-                string[] sAtts = sCorAtt.Split(',');
+                string[] sAtts = sCorAtt.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                 var attributeNumber = UniqueAtts.Values.ElementAt(0).Schema.IndexOf("attribute_number");
                 foreach (string item in sAtts)
                 {
@@ -1348,7 +1358,7 @@ namespace JALVAVEL.QueryEngine
         /// <summary>
         /// Lookup types are queried from the lookup entity's own table, and code-list types from
         /// CODELISTS with the number after the type letter. Any failure returns the items gathered
-        /// so far.
+        /// so far, with its message in mdLastErrorMsg.
         /// </summary>
         public ObservableCollection<EnumItem> GetCodeLists(SPAttribut oSPAttribut)
         {
@@ -1456,8 +1466,9 @@ namespace JALVAVEL.QueryEngine
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                mdLastErrorMsg = ex.Message;
             }
 
             return oCodeLists;
@@ -1474,7 +1485,8 @@ namespace JALVAVEL.QueryEngine
 
         public int GetReadOnlyMask(int attributeid)
         {
-           return int.Parse(ItemAttributions[attributeid]["ReadOnlyMask"].ToString());
+           string sMask = ItemAttributions[attributeid]["ReadOnlyMask"].ToString();
+           return string.IsNullOrEmpty(sMask) ? 0 : int.Parse(sMask);
         }
         
         #endregion
@@ -1588,13 +1600,13 @@ namespace JALVAVEL.QueryEngine
             {
                 return false;
             }
-            var query =
-                String.Format(@"SELECT data_type FROM  information_schema.columns WHERE table_name = '{0}' AND  column_name='{1}'",
-                    QuoteFix(GetEntityName(sEntityNumber)), QuoteFix(sFieldName));
-
             DataRow oDataRow = null;
             try
             {
+                var query =
+                    String.Format(@"SELECT data_type FROM  information_schema.columns WHERE table_name = '{0}' AND  column_name='{1}'",
+                        QuoteFix(GetEntityName(sEntityNumber)), QuoteFix(sFieldName));
+
                 DataTable oTable;
                 using (var res = OrmCommandRawHelper.Raw(_OrmExecuter.Session, query))
                 {

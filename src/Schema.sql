@@ -41,7 +41,7 @@ CREATE TABLE ITEMATTRIBUTIONS (
 
 CREATE TABLE CORRELATTS (
     CORRELATT_NUMBER INTEGER PRIMARY KEY,
-    ATTRIBUTES TEXT             -- attribute numbers separated by commas, no trailing comma
+    ATTRIBUTES TEXT             -- attribute numbers separated by commas, possibly with a trailing comma
 );
 
 CREATE TABLE RELATIONSHIPS (

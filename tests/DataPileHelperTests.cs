@@ -81,6 +81,9 @@ namespace JALVAVEL.QueryEngine.Tests
 
             var relation = helper.GetRelationByID(2);
             Assert.Equal("PIPE_ID=PARENT_ID", relation.SOURCE_CORATT_NAMES.Single() + "=" + relation.DEST_CORATT_NAMES.Single());
+            relation = helper.GetRelationByID(4);
+            Assert.Equal("LINE_ID=PLANT_ID", relation.SOURCE_CORATT_NAMES.Single() + "=" + relation.DEST_CORATT_NAMES.Single());
+            Assert.Empty(helper.GetRelationByID(5).SOURCE_CORATT_NAMES);
             Assert.Null(helper.GetRelationByID(99));
             Assert.Equal("1", helper.GetRelationBySorceDest("1", "2")["rel_number"].ToString());
             Assert.Equal("3", helper.GetLookUpTableRelationEx(4, 1, 3).REL_NUMBER);
@@ -93,9 +96,9 @@ namespace JALVAVEL.QueryEngine.Tests
             Assert.Equal("1|2|1330", helper.GetSourceTable("2_1") + "|" + helper.GetSourceTable("-1") + "|" + helper.GetSourceTable(103));
             Assert.Equal("7", helper.GetAttributionIDByAttributeID("6"));
 
-            Assert.Equal("FLUID|PIPE_ID,TAG,|LINE_ID,|7|D|6|9|TAG|2001", string.Join("|", helper.GetEntityName("3"), helper.GetAttributeNameByID("1,2"),
+            Assert.Equal("FLUID|PIPE_ID,TAG,|LINE_ID,|7|D|6|9|0|TAG|2001", string.Join("|", helper.GetEntityName("3"), helper.GetAttributeNameByID("1,2"),
                 helper.GetAttrNameByCorAtt("5"), helper.GetAttributionID(1004), helper.GetAttributeDataType(11), helper.GetAttributeIDByAttributionID(7),
-                helper.GetReadOnlyMask(1009), helper.GetAttrNameByAttID(1001), helper.GetEntityIdenAtt("2")));
+                helper.GetReadOnlyMask(1009), helper.GetReadOnlyMask(1002), helper.GetAttrNameByAttID(1001), helper.GetEntityIdenAtt("2")));
             Assert.Equal("'L-100'|FLUID", helper.GetFilterRelByID("1")["AttributeValue"] + "|" + helper.GetLookUpTableByID("1")["EntityName"]);
         }
 
@@ -111,6 +114,7 @@ namespace JALVAVEL.QueryEngine.Tests
                 SqlExecuter.Instance.ConnectionInfo.DBMS = DatabaseType.SQLServer;
                 Assert.True(helper.isMSSNtextField("NOTES", "1"));
                 Assert.False(helper.isMSSNtextField("TAG", "1"));
+                Assert.False(helper.isMSSNtextField("NOTES", "99"));
             }
             finally
             {

@@ -1,5 +1,6 @@
 -- Test metadata: pipes on lines, a pipe's fluid from a lookup table, its material from code list
--- 17, pipes branching off pipes, and plants (entity 1330) for OnlyItemsFromThisLevel.
+-- 17 (with an empty read-only mask), pipes branching off pipes, and plants (entity 1330) for
+-- OnlyItemsFromThisLevel.
 INSERT INTO ENTITIES VALUES (1, 'PIPE', '1', 2), (2, 'LINE', '5', 6), (3, 'FLUID', '8', 9), (1330, 'PLANT', '20', 21);
 INSERT INTO ATTRIBUTES VALUES
     (1, 'PIPE_ID', 'I4', 0), (2, 'TAG', 'S20', 0), (3, 'MATERIAL', 'C17', 0), (4, 'FLUID_ID', 'L1', 0),
@@ -13,14 +14,15 @@ INSERT INTO UNIQUEATTS VALUES
     (13, 1, 13, 2, 'CHECKED'), (14, 1, 14, 1, 'NOTES'), (20, 1330, 20, 1, 'PLANT_ID'), (21, 1330, 21, 1, 'PLANT_NAME');
 INSERT INTO ITEM VALUES (101, 'Pipe', 'Pipe', 1, 'Pipe'), (102, 'Line', 'Line', 2, 'Line'), (103, 'Plant', 'Plant', 1330, 'Plant');
 INSERT INTO ITEMATTRIBUTIONS VALUES
-    (1001, 101, 0, 2, 'Tag', '0', 'Tag'), (1002, 101, 0, 3, 'Material', '0', 'Material'),
+    (1001, 101, 0, 2, 'Tag', '0', 'Tag'), (1002, 101, '', 3, 'Material', '0', 'Material'),
     (1003, 101, 0, 4, 'Fluid', '0', 'Fluid'), (1004, 101, 0, 7, 'Line No', '1', 'Line No'),
     (1005, 101, 0, 7, 'Main line no', '-1', 'Main line no'), (1006, 101, 0, 11, 'Length', '0', 'Length'),
     (1007, 101, 0, 12, 'Installed', '0', 'Installed'), (1008, 101, 0, 13, 'Checked', '0', 'Checked'),
     (1009, 101, 9, 14, 'Notes', '0', 'Notes'), (2001, 102, 0, 7, 'Line No', '0', 'Line No'),
     (3001, 103, 0, 21, 'Plant name', '0', 'Plant name');
-INSERT INTO CORRELATTS VALUES (1, '5'), (2, '1'), (3, '10'), (4, '8'), (5, '4');
-INSERT INTO RELATIONSHIPS VALUES (1, '', 2, 1, 1, 1), (2, '', 1, 1, 2, 3), (3, '', 3, 1, 4, 5);
+INSERT INTO CORRELATTS VALUES (1, '5'), (2, '1'), (3, '10'), (4, '8'), (5, '4'), (6, '5,'), (7, '20');
+-- Relationship 4 names its source attributes with a trailing comma; 5 has no correlated attributes.
+INSERT INTO RELATIONSHIPS VALUES (1, '', 2, 1, 1, 1), (2, '', 1, 1, 2, 3), (3, '', 3, 1, 4, 5), (4, '', 2, 1330, 6, 7), (5, '', 1330, 1330, NULL, NULL);
 INSERT INTO SOURCEDESTOBJECTRELS VALUES
     (1, 'LinePipe', 102, 101, 'Line - Pipe', '1', ''), (2, 'PipeBranch', 101, 101, 'Pipe - Branch', '2', ''),
     (3, 'PipeParent', 101, 101, 'Pipe - Parent', '2', 'INVERT(1)'), (4, 'PlantPipe', 103, 101, 'Plant - Pipe', '1', '');
