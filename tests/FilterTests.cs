@@ -38,6 +38,10 @@ namespace JALVAVEL.QueryEngine.Tests
             Assert.Equal("( UPPER(RTRIM(P.C)) = CONVERT(DATETIME,'01/02/2021' ,101) +' '+ CONVERT(DATETIME,'10:30:00' ,108))",
                 Where("H", DatabaseType.SQLServer, Field(SPFilterOperator.IsEqualTo, "01/02/2021 10:30:00 AM")));
 
+            Assert.Equal("((RTRIM(P.C) IS NULL ))", Where("T", DatabaseType.SQLServer, Field(SPFilterOperator.IsNull, "")));
+            Assert.Equal("((RTRIM(P.C) IS NOT NULL ))", Where("H", DatabaseType.SQLServer, Field(SPFilterOperator.IsNotNull, "")));
+            Assert.Equal("(UPPER(RTRIM(P.C)) LIKE N'%2021%' )", Where("T", DatabaseType.SQLServer, Field(SPFilterOperator.Contains, "2021")));
+
             var dates = new SPFilter();
             dates.DistinctFilter.Add("01/02/2021");
             Assert.Equal("TRUNC(P.C) IN ( TO_DATE('02-01-2021','dd-mm-yyyy') )", Where("T", DatabaseType.Oracle, dates));
@@ -68,7 +72,7 @@ namespace JALVAVEL.QueryEngine.Tests
             var expected = new[]
             {
                 "UPPER(RTRIM(P.C)) < N'X' ", "UPPER(RTRIM(P.C)) <= N'X' ", "UPPER(RTRIM(P.C)) = N'X' ",
-                "(UPPER(RTRIM(P.C)) <> N'X' OR UPPER(RTRIM(P.C)) IS NULL)", "UPPER(RTRIM(P.C)) >= N'X' ", "UPPER(RTRIM(P.C)) > 'X' ",
+                "(UPPER(RTRIM(P.C)) <> N'X' OR UPPER(RTRIM(P.C)) IS NULL)", "UPPER(RTRIM(P.C)) >= N'X' ", "UPPER(RTRIM(P.C)) > N'X' ",
                 "UPPER(RTRIM(P.C)) LIKE N'X%' ", "UPPER(RTRIM(P.C)) LIKE N'%X' ", "UPPER(RTRIM(P.C)) LIKE N'%X%' ",
                 "(UPPER(RTRIM(P.C)) NOT LIKE N'%X%' OR P.C IS NULL)", "(RTRIM(P.C) = '' OR RTRIM(P.C) IS NULL  OR P.C = '*' )",
                 "(RTRIM(P.C) <> '' AND P.C <> '*' AND P.C IS NOT NULL)"

@@ -198,15 +198,16 @@ namespace JALVAVEL.QueryEngine.Utils
             var result = string.Empty;
             foreach (var oList in myListOfLists)
             {
-                if (oList.Count > 0)
+                var rowExpression = oList.Count > 0 ? GetRowExpression(oList, columnSql, filterAttributeType) : string.Empty;
+                if (rowExpression.Length > 0)
                 {
                     if (oList.Equals(myListOfLists.Last()))
                     {
-                        result += GetRowExpression(oList, columnSql, filterAttributeType);
+                        result += rowExpression;
                     }
                     else
                     {
-                        result = result + GetRowExpression(oList, columnSql, filterAttributeType) + " AND ";
+                        result = result + rowExpression + " AND ";
                     }
                 }
             }
@@ -232,10 +233,14 @@ namespace JALVAVEL.QueryEngine.Utils
             var sItemExpression = string.Empty;
             foreach (var oSPFieldFilter in oList)
             {
-                sItemExpression = sItemExpression + FieldFilterExchange(columnSql, oSPFieldFilter, filterAttributeType) + " OR ";
+                var fieldExpression = FieldFilterExchange(columnSql, oSPFieldFilter, filterAttributeType);
+                if (fieldExpression.Length > 0)
+                {
+                    sItemExpression = sItemExpression + fieldExpression + " OR ";
+                }
             }
 
-            sItemExpression = sItemExpression.Substring(0, sItemExpression.Length - 4); //Remove the last OR from the sql string
+            sItemExpression = sItemExpression.Substring(0, Math.Max(0, sItemExpression.Length - 4)); //Remove the last OR from the sql string
             return sItemExpression;
         }
 
@@ -263,7 +268,10 @@ namespace JALVAVEL.QueryEngine.Utils
                              CultureInfo.InvariantCulture,
                              DateTimeStyles.None,
                              out dtDate);
-            if (filterAttributeType == FilterAttributeType.Date || filterAttributeType == FilterAttributeType.Timestamp || isDate || isDateTime)
+            // Only the comparisons and IS NULL are written as dates; IS NOT NULL and the text
+            // operators take the forms below.
+            if ((filterAttributeType == FilterAttributeType.Date || filterAttributeType == FilterAttributeType.Timestamp || isDate || isDateTime)
+                && (oSPFieldFilter.Operator <= SPFilterOperator.IsGreaterThan || oSPFieldFilter.Operator == SPFilterOperator.IsNull))
             {
                 switch (oSPFieldFilter.Operator)
                 {
@@ -286,7 +294,7 @@ namespace JALVAVEL.QueryEngine.Utils
                         sOperator = "<>";
                         break;
                     case SPFilterOperator.IsNull:
-                        sExchangedField = NullHandler(sFieldName, filterAttributeType == FilterAttributeType.Number);
+                        sExchangedField = NullHandler(sFieldName, true);
                         break;
                 }
 
@@ -306,7 +314,7 @@ namespace JALVAVEL.QueryEngine.Utils
             if (!string.IsNullOrWhiteSpace(oSPFieldFilter.value) && filterAttributeType == FilterAttributeType.Decimal)
             {
                 ////Round the value in the filter
-                oSPFieldFilter.value = decimal.Round(Convert.ToDecimal(oSPFieldFilter.value), 2).ToString(CultureInfo.InvariantCulture);
+                oSPFieldFilter.value = decimal.Round(Convert.ToDecimal(oSPFieldFilter.value, CultureInfo.InvariantCulture), 2).ToString(CultureInfo.InvariantCulture);
             }
             else if (!string.IsNullOrWhiteSpace(oSPFieldFilter.value) && filterAttributeType == FilterAttributeType.Number)
             {
@@ -402,7 +410,14 @@ namespace JALVAVEL.QueryEngine.Utils
                         }
                         else
                         {
-                            sExchangedField = "UPPER(RTRIM(" + sFieldName + ")) > '" + oSPFieldFilter.value.TrimEnd().ToUpper() + "' ";
+                            if (isSQServer)
+                            {
+                                sExchangedField = "UPPER(RTRIM(" + sFieldName + ")) > N'" + oSPFieldFilter.value.TrimEnd().ToUpper() + "' ";
+                            }
+                            else
+                            {
+                                sExchangedField = "UPPER(RTRIM(" + sFieldName + ")) > '" + oSPFieldFilter.value.TrimEnd().ToUpper() + "' ";
+                            }
                         }
                     }
 
@@ -538,6 +553,8 @@ namespace JALVAVEL.QueryEngine.Utils
                             {
                                 case FilterAttributeType.Number:
                                 case FilterAttributeType.Decimal:
+                                case FilterAttributeType.Date:
+                                case FilterAttributeType.Timestamp:
                                     sExchangedField = "(RTRIM(" + sFieldName + ") IS NOT NULL )";
                                     break;
                                 default:
