@@ -1138,7 +1138,7 @@ namespace JALVAVEL.QueryEngine
                         if (dublicate > 0)
                         {
                             attribut.Value.LUTAttributeUniqName = string.Format("{0}{1}",
-                                StringHelper.ReplaceSpecialCharacters(attribut.Value.LUTPrimarykey),
+                                tmpString,
                                 dublicate.ToString());
                         }
                     }
@@ -1762,7 +1762,7 @@ namespace JALVAVEL.QueryEngine
                         o2SPQueryNode = QueryNodeList.Last();
                         if (o2SPQueryNode.ENTITY.Equals(rel1.SOURCE_ENTITY))
                         {
-                            for (int i = 1; i <= QueryNodeList.Count - 1; i++)
+                            for (int i = QueryNodeList.Count - 1; i >= 1; i--)
                             {
                                 QueryNodeList[i].RelationInfo = QueryNodeList[i - 1].RelationInfo;
                                 QueryNodeList[i - 1].RelationInfo = null;

@@ -87,6 +87,14 @@ namespace JALVAVEL.QueryEngine.Tests
             var inverted = Generate(Query(items, Rel("3", Pipe, Pipe2)));
             Assert.Contains("PIPE_2.PARENT_ID = PIPE_1.PIPE_ID", inverted.SQL);
             Assert.Equal(new[] { "P-2|2|1|P-1", "P-3|3|1|P-1", "P-4|4|3|P-3" }, Rows(inverted.SQL));
+
+            // A path whose self-relation hangs off its first item reverses the chain; each join keeps its relation.
+            SqlExecuter.Instance.Connect(new ConnectionInfo { DatabaseFile = Create("queryengine-paths",
+                "INSERT INTO SOURCEDESTOBJECTRELS VALUES (5, 'PipePlant', 101, 103, 'Pipe - Plant', '1_4_2', '');") });
+            var reversed = new SPQueryEngine().GenerateQuery(new SPQueryObject { QueryDefinitionXml = Query(Item(Pipe, "101", Att("1001", 0))
+                + Item(Plant, "103", Att("3001", 1)), Rel("5", Pipe, Plant)) }, QueryMode.PreViewMode);
+            Assert.EndsWith("FROM PLANT PLANT_3 INNER JOIN LINE LINE_1 ON PLANT_3.PLANT_ID = LINE_1.LINE_ID INNER JOIN PIPE PIPE_2 ON LINE_1.LINE_ID = PIPE_2.LINE_ID "
+                + "INNER JOIN PIPE PIPE_4 ON PIPE_2.PIPE_ID = PIPE_4.PARENT_ID", Flat(reversed.SQL));
         }
 
         [Fact]
@@ -179,6 +187,7 @@ namespace JALVAVEL.QueryEngine.Tests
                 + "LEFT JOIN CODELISTS CODELISTS_1 ON PIPE_0.MATERIAL = CODELISTS_1.CODELIST_INDEX AND CODELISTS_1.CODELIST_NUMBER = 17 "
                 + "LEFT JOIN FLUID FLUID_2 ON PIPE_0.FLUID_ID = FLUID_2.FLUID_ID", Flat(result.SQL));
             Assert.Contains("2|2|Stainless steel|2|Steam|2", Rows(result.SQL));
+            Assert.Contains("CODELISTS_2.CODELIST_TEXT AS \"CODELIST_TEXT1\"", Flat(Generate(PipeQuery(Att("1002", 0) + Att("1002", 1)), QueryMode.EditMode).SQL));
         }
 
         [Fact]
