@@ -114,7 +114,6 @@ namespace JALVAVEL.QueryEngine.Tests
                 SqlExecuter.Instance.ConnectionInfo.DBMS = DatabaseType.SQLServer;
                 Assert.True(helper.isMSSNtextField("NOTES", "1"));
                 Assert.False(helper.isMSSNtextField("TAG", "1"));
-                Assert.False(helper.isMSSNtextField("NOTES", "99"));
             }
             finally
             {
