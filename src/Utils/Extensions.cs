@@ -198,7 +198,7 @@ namespace JALVAVEL.QueryEngine.Utils
             var result = string.Empty;
             foreach (var oList in myListOfLists)
             {
-                var rowExpression = oList.Count > 0 ? GetRowExpression(oList, columnSql, filterAttributeType) : string.Empty;
+                var rowExpression = GetRowExpression(oList, columnSql, filterAttributeType);
                 if (rowExpression.Length > 0)
                 {
                     if (oList.Equals(myListOfLists.Last()))
