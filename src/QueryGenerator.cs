@@ -43,7 +43,7 @@ namespace JALVAVEL.QueryEngine
         private bool _SelectDistinct = false;
 
         #endregion variables
-        #region pestructor
+        #region constructor
 
         public QueryGenerator()
         {
@@ -63,7 +63,7 @@ namespace JALVAVEL.QueryEngine
             _oItemTreeNodeDictionary = null;
         }
 
-        #endregion privestructor
+        #endregion constructor
 
         #region public entities
 
@@ -76,7 +76,6 @@ namespace JALVAVEL.QueryEngine
         /// <summary>
         /// Generat SQL from XML File odder the XML Defenition File
         /// </summary>
-        /// <unitTestingID>QGEN-001</unitTestingID>
         /// <param name="XMLDefinition"></param>
         /// <returns></returns>
         public String GenerateSQL(XmlDocument XMLDefinition)
@@ -200,7 +199,6 @@ namespace JALVAVEL.QueryEngine
         /// <summary>
         /// Add Primary Keys to sectionFields
         /// </summary>
-        /// <unitTestingID>QGEN-035</unitTestingID>
         void AddPrimaryKeys()
         {
             foreach (KeyValuePair<string, System.Windows.Forms.TreeNode> oItem in _oItemTreeNodeDictionary)
@@ -243,7 +241,6 @@ namespace JALVAVEL.QueryEngine
         /// <summary>
         /// Create SPAttribute thats define PK_ID and DECL_ID for request
         /// </summary>
-        /// <unitTestingID> QGEN-040</unitTestingID>
         /// <param name="oPQueryNode"></param>
         /// <returns></returns>
         private List<SPAttribut> CreateAttributeIndex(SPQueryNode oPQueryNode)
@@ -313,7 +310,6 @@ namespace JALVAVEL.QueryEngine
         /// <summary>
         /// Create SQL Models
         /// </summary>
-        /// <unitTestingID> QGEN-025 </unitTestingID>
         private void CreateQuerySkeleton()
         {
 
@@ -325,7 +321,6 @@ namespace JALVAVEL.QueryEngine
         /// <summary>
         /// get Ordered Relations in XML FIle
         /// </summary>
-        /// <unitTestingID> QGEN-030 </unitTestingID>
         /// <returns></returns>
         private ObservableCollection<XmlElement> GetOrderedRelations()
         {
@@ -435,7 +430,6 @@ namespace JALVAVEL.QueryEngine
         /// <summary>
         /// Add Current Attribute to SQL
         /// </summary>
-        /// unitTestingID> QGEN-011, QGEN-013</unitTestingID>
         private void AddAttributionsToSkeleton()
         {
             string sNode = "";
@@ -776,7 +770,6 @@ namespace JALVAVEL.QueryEngine
         /// <summary>
         /// SQL Text with Fields + Relations + Filters
         /// </summary>
-        /// <unitTestingID> QGEN-020</unitTestingID>
         /// <returns></returns>
         private string GetSQL()
         {
@@ -838,7 +831,6 @@ namespace JALVAVEL.QueryEngine
         /// <summary>
         /// WHERE Clause 
         /// </summary>
-        /// <unitTestingID> QGEN-028</unitTestingID>
         /// <returns></returns>
         private string GetWhereConditionSection()
         {
@@ -1170,7 +1162,6 @@ namespace JALVAVEL.QueryEngine
         /// <summary>
         /// Create Order by for request
         /// </summary>
-        /// <unitTestingID> QGEN-038</unitTestingID>
         /// <returns></returns>
         private string GetSortSection()
         {
@@ -1344,7 +1335,6 @@ namespace JALVAVEL.QueryEngine
         /// <summary>
         /// Create tTee Node for Relations
         /// </summary>
-        /// <unitTestingID> QGEN-047</unitTestingID>
         /// <returns></returns>
         private string GetRelationSection()
         {
@@ -2087,7 +2077,6 @@ namespace JALVAVEL.QueryEngine
         /// <summary>
         /// Get all SPQueryTreeNode in the Tree.
         /// </summary>
-        /// <unitTestingID> QGEN-036</unitTestingID>
         /// <param name="oNode"></param>
         void GetAllQuryNodes(TreeNode oNode)
         {
