@@ -165,17 +165,17 @@ namespace JALVAVEL.QueryEngine
                         // PATH), the last such filter becomes the lookup's equality filter.
                         if (oItem.AttributeType.Equals(AttributeType.LookUp) && oItem.PATH.Contains("-"))
                         {
-                            String sRealtionshipFilterID = "";
+                            String sRelationshipFilterID = "";
                             foreach (String sPartPath in oItem.PATH.Split('_'))
                             {
                                 if (sPartPath.StartsWith("-"))
                                 {
-                                    sRealtionshipFilterID = sPartPath;
+                                    sRelationshipFilterID = sPartPath;
                                 }
                             }
-                            if (sRealtionshipFilterID.StartsWith("-"))
+                            if (sRelationshipFilterID.StartsWith("-"))
                             {
-                                OrmRecord FilterRow = DataPileHelper.Instance.GetFilterRelByID(sRealtionshipFilterID.Substring(1));
+                                OrmRecord FilterRow = DataPileHelper.Instance.GetFilterRelByID(sRelationshipFilterID.Substring(1));
                                 oItem.LUTFilterField = DataPileHelper.Instance.GetAttributeNameByID(FilterRow["attributeid"].ToString()).Replace(",", "");
                                 oItem.LUTFilterOperator = "=";
                                 oItem.LUTFilterValue = FilterRow["attributevalue"].ToString();
@@ -215,7 +215,7 @@ namespace JALVAVEL.QueryEngine
                 }
             }
             _AllTreeNodes = null;
-            GetAllQuryNodes(_oTreeHelper.Nodes[0]);
+            GetAllQueryNodes(_oTreeHelper.Nodes[0]);
 
             foreach (TreeNode oNode in _AllTreeNodes)
             {
@@ -315,7 +315,7 @@ namespace JALVAVEL.QueryEngine
 
             foreach (XmlElement XeRelation in GetOrderedRelations())
             {
-                ApplyRelationsToQuery(GetRelatonsByDirection(XeRelation));
+                ApplyRelationsToQuery(GetRelationsByDirection(XeRelation));
             }
         }
         /// <summary>
@@ -327,8 +327,8 @@ namespace JALVAVEL.QueryEngine
             ObservableCollection<XmlElement> oXmlElementOrderedList = new ObservableCollection<XmlElement>();
             ObservableCollection<XmlElement> tmpXmlElements = new ObservableCollection<XmlElement>();
 
-            XmlNodeList relitionNodes = _oXmlDefinitionDocument.DocumentElement.SelectNodes("Relations/Relation");
-            if (relitionNodes.Count > 0)
+            XmlNodeList relationNodes = _oXmlDefinitionDocument.DocumentElement.SelectNodes("Relations/Relation");
+            if (relationNodes.Count > 0)
             {
                 foreach (XmlElement XeItemType in _oXmlDefinitionDocument.DocumentElement.SelectNodes("ItemTypes/ItemType"))
                 {
@@ -343,19 +343,19 @@ namespace JALVAVEL.QueryEngine
                 }
                 // With no relations an empty list is returned, and the skeleton is built later
                 // from the attributes alone.
-                if (relitionNodes.Count == 1)
+                if (relationNodes.Count == 1)
                 {
-                    foreach (XmlElement node in relitionNodes)
+                    foreach (XmlElement node in relationNodes)
                     {
                         oXmlElementOrderedList.Add(node);
                     }
                   
                 }
-                else if (relitionNodes.Count > 1)
+                else if (relationNodes.Count > 1)
                 {
                     bool nodeFound;
                     XmlElement mainNode;
-                    foreach (XmlElement node in relitionNodes)
+                    foreach (XmlElement node in relationNodes)
                     {
                         tmpXmlElements.Add(node);
                     }
@@ -541,7 +541,7 @@ namespace JALVAVEL.QueryEngine
                             CreateMainQueryNode(oXmlAttributeModel, oXmlModel);
                         }
                         // A temporary Relation element, with no destination, is built so the
-                        // attribute path can be expanded by GetRelatonsByDirection.
+                        // attribute path can be expanded by GetRelationsByDirection.
                         oXmlSource.SetAttribute("ID", oXmlAttributeModel.GetAttributeNode("ID").Value.ToString());
                         oXmlSource.SetAttribute("Source_UniqID", oXmlModel.GetAttributeNode("UniqID").Value.ToString());
                         oXmlSource.SetAttribute("Source_Value", oXmlModel.GetAttributeNode("EntityID").Value);
@@ -549,7 +549,7 @@ namespace JALVAVEL.QueryEngine
                         oXmlSource.SetAttribute("Destination_Value", "");
                         oXmlSource.SetAttribute("Relation_Value", oXmlAttributeModel.GetAttributeNode("PATH").Value.ToString());
 
-                        RelationNodes = GetRelatonsByDirection(oXmlSource);
+                        RelationNodes = GetRelationsByDirection(oXmlSource);
                         oNewAttribut = createAttribute(oXmlAttributeModel, oXmlModel);
 
                         if (oNewAttribut.ATTRIBUTIONTYPE.StartsWith("E") || oNewAttribut.ATTRIBUTIONTYPE.StartsWith("C"))
@@ -646,7 +646,7 @@ namespace JALVAVEL.QueryEngine
             _returnAttribut.SORCETABLE = GetXMLAttributeValue(oItemType, "EntityID");
             _returnAttribut.UNIQNAME = DataPileHelper.Instance.GetAttrNameByAttID(_returnAttribut.ID);
             _returnAttribut.ITEMUniqID = GetXMLAttributeValue(oItemType, "UniqID");
-            XmlNodeList filterXmlNodeLost;
+            XmlNodeList filterXmlNodeList;
             XmlElement filterXmlElement;
             if (QueryModeProperty == QueryMode.EditMode)
             {
@@ -707,12 +707,12 @@ namespace JALVAVEL.QueryEngine
                     break;
             }
             
-            filterXmlNodeLost = oAttribute.SelectNodes("Filter");
+            filterXmlNodeList = oAttribute.SelectNodes("Filter");
 
             filterXmlElement = null;
-            if (filterXmlNodeLost != null && filterXmlNodeLost.Count > 0)
+            if (filterXmlNodeList != null && filterXmlNodeList.Count > 0)
             {
-                filterXmlElement = filterXmlNodeLost[0] as XmlElement;
+                filterXmlElement = filterXmlNodeList[0] as XmlElement;
                 foreach (XmlElement filterItem in filterXmlElement.SelectNodes("DistinctFilters/DistinctFilter"))
                 {
                     _returnAttribut.Filter.DistinctFilter.Add(GetXMLAttributeValue( filterItem,"Value"));
@@ -743,12 +743,12 @@ namespace JALVAVEL.QueryEngine
             return _returnAttribut;
         }
 
-        private string GetEntityID(string p1, string[] p2)
+        private string GetEntityID(string sEntityID, string[] sRelIDs)
         {
-            string _ret = p1;
+            string _ret = sEntityID;
             string SOURCE_ENTITY = string.Empty;
             string DEST_ENTITY = string.Empty;
-            foreach (string item in p2)
+            foreach (string item in sRelIDs)
             {
                 var oRelation = DataPileHelper.Instance.GetRelationByID(Convert.ToInt32(item));
                 SOURCE_ENTITY = oRelation.SOURCE_ENTITY;
@@ -778,7 +778,7 @@ namespace JALVAVEL.QueryEngine
                 return string.Empty;
             }
             _AllTreeNodes = null;
-            this.GetAllQuryNodes(_oTreeHelper.Nodes[0]);
+            this.GetAllQueryNodes(_oTreeHelper.Nodes[0]);
             String sFields = "";
             StringBuilder sb = new System.Text.StringBuilder();
             if (_SelectDistinct)
@@ -937,7 +937,7 @@ namespace JALVAVEL.QueryEngine
                 this.SetAttributeSQL(attribut.Value);
             }
 
-            this.SetAttributeAliasUniqnes();
+            this.SetAttributeAliasUniqueness();
 
             foreach (KeyValuePair<string, SPAttribut> attribut in _SPAttributCollection.OrderBy(key => key.Value.Sequence))
             {
@@ -1032,13 +1032,13 @@ namespace JALVAVEL.QueryEngine
 
         }
 
-        private void SetAttributeAliasUniqnes()
+        private void SetAttributeAliasUniqueness()
         {
-            HashSet<string> aliasUniqu = new HashSet<string>();
+            HashSet<string> uniqueAliases = new HashSet<string>();
 
-            int dublicate = 0;
-            String tmpString = string.Empty;
-            String _tmp = string.Empty;
+            int duplicate = 0;
+            String baseAlias = string.Empty;
+            String candidateAlias = string.Empty;
 
             foreach (KeyValuePair<string, SPAttribut> attribut in this._SPAttributCollection)
             {
@@ -1071,21 +1071,21 @@ namespace JALVAVEL.QueryEngine
 
                 }
 
-                _tmp = attribut.Value.AliasUniqName.ToUpper();
-                tmpString = _tmp;
-                dublicate = 0;
+                candidateAlias = attribut.Value.AliasUniqName.ToUpper();
+                baseAlias = candidateAlias;
+                duplicate = 0;
 
                 // Uniqueness is checked case-insensitively. A repeat gets a counter, e.g. "NAME",
                 // "NAME1", "NAME2".
-                while (!aliasUniqu.Add(_tmp))
+                while (!uniqueAliases.Add(candidateAlias))
                 {
-                    dublicate++;
-                    _tmp = string.Format("{0}{1}", tmpString, dublicate);
+                    duplicate++;
+                    candidateAlias = string.Format("{0}{1}", baseAlias, duplicate);
                 }
 
-                if (dublicate > 0)
+                if (duplicate > 0)
                 {
-                    attribut.Value.AliasUniqName = string.Format("{0}{1}", attribut.Value.AliasUniqName, dublicate);
+                    attribut.Value.AliasUniqName = string.Format("{0}{1}", attribut.Value.AliasUniqName, duplicate);
                 }
 
                 // In edit mode the extra raw or lookup aliases share the same set, so they cannot
@@ -1097,41 +1097,41 @@ namespace JALVAVEL.QueryEngine
                     {
                         attribut.Value.LUTAttributeUniqName = StringHelper.ReplaceSpecialCharacters(attribut.Value.LUTPrimarykey);
 
-                        String _var = attribut.Value.LUTAttributeUniqName;
-                        tmpString = _var;
-                        dublicate = 0;
+                        String candidateEditAlias = attribut.Value.LUTAttributeUniqName;
+                        baseAlias = candidateEditAlias;
+                        duplicate = 0;
 
-                        while (!aliasUniqu.Add(_var))
+                        while (!uniqueAliases.Add(candidateEditAlias))
                         {
-                            dublicate++;
-                            _var = string.Format("{0}{1}", tmpString, dublicate);
+                            duplicate++;
+                            candidateEditAlias = string.Format("{0}{1}", baseAlias, duplicate);
                         }
-                        if (dublicate > 0)
+                        if (duplicate > 0)
                         {
                             attribut.Value.LUTAttributeUniqName = string.Format("{0}{1}",
                                 StringHelper.ReplaceSpecialCharacters(attribut.Value.LUTPrimarykey),
-                                dublicate.ToString());
+                                duplicate.ToString());
                         }
 
                     }
                     if (attType.ToUpper().StartsWith("E") || attType.ToUpper().StartsWith("C"))
                     {
                         attribut.Value.LUTAttributeUniqName = "CODELIST_TEXT";
-                        String _var = attribut.Value.LUTAttributeUniqName.ToUpper();
-                        tmpString = _var;
-                        dublicate = 0;
+                        String candidateEditAlias = attribut.Value.LUTAttributeUniqName.ToUpper();
+                        baseAlias = candidateEditAlias;
+                        duplicate = 0;
 
-                        while (!aliasUniqu.Add(_var))
+                        while (!uniqueAliases.Add(candidateEditAlias))
                         {
-                            dublicate++;
-                            _var = string.Format("{0}{1}",
-                                tmpString, dublicate.ToString());
+                            duplicate++;
+                            candidateEditAlias = string.Format("{0}{1}",
+                                baseAlias, duplicate.ToString());
                         }
-                        if (dublicate > 0)
+                        if (duplicate > 0)
                         {
                             attribut.Value.LUTAttributeUniqName = string.Format("{0}{1}",
-                                tmpString,
-                                dublicate.ToString());
+                                baseAlias,
+                                duplicate.ToString());
                         }
                     }
                 }
@@ -1467,13 +1467,13 @@ namespace JALVAVEL.QueryEngine
         /// <summary>
         /// Empty means INNER JOIN; an unknown code yields an empty string.
         /// </summary>
-        private string GetMetod(String p)
+        private string GetMetod(String sMetod)
         {
-            if (string.IsNullOrEmpty(p))
+            if (string.IsNullOrEmpty(sMetod))
                 return (" INNER JOIN ");
 
             string sReturn = "";
-            switch (p)
+            switch (sMetod)
             {
                 case "I":
                     sReturn = " INNER JOIN ";
@@ -1492,21 +1492,21 @@ namespace JALVAVEL.QueryEngine
 
         private SPQueryTreeNode CreateRelTreeNode(SPQueryNode oRel)
         {
-            SPQueryTreeNode SPQueryTreeNode = new SPQueryTreeNode();
+            SPQueryTreeNode oSPQueryTreeNode = new SPQueryTreeNode();
             // Nodes without a real UniqID are named "ENTITY_REL", which ApplyAttributesToQuery
             // searches for.
             if (string.IsNullOrEmpty(oRel.UNIQID) || oRel.UNIQID.Equals("0"))
             {
-                SPQueryTreeNode.Name = oRel.ENTITY + "_" + oRel.REL_NUMBER;
+                oSPQueryTreeNode.Name = oRel.ENTITY + "_" + oRel.REL_NUMBER;
             }
             else
             {
-                SPQueryTreeNode.Name = oRel.UNIQID;
+                oSPQueryTreeNode.Name = oRel.UNIQID;
             }
 
-            SPQueryTreeNode.QueryNode = oRel;
-            SPQueryTreeNode.Text = (SPQueryTreeNode.Name + SPQueryTreeNode.QueryNode.SEQUENCE_NUMBER + " ( S = " + SPQueryTreeNode.QueryNode.ENTITY_NAME + ")");
-            return (SPQueryTreeNode);
+            oSPQueryTreeNode.QueryNode = oRel;
+            oSPQueryTreeNode.Text = (oSPQueryTreeNode.Name + oSPQueryTreeNode.QueryNode.SEQUENCE_NUMBER + " ( S = " + oSPQueryTreeNode.QueryNode.ENTITY_NAME + ")");
+            return (oSPQueryTreeNode);
         }
 
         private void DoInvertIndex(SPQueryNode oSourceQueryNode, SPQueryNode oDestQueryNode)
@@ -1522,10 +1522,10 @@ namespace JALVAVEL.QueryEngine
 
         private delegate void CreateMainNode(XmlElement oAttribute, XmlElement oItemType);
 
-        private ObservableCollection<SPQueryNode> GetRelatonsByDirection(XmlElement oXmlElement)
+        private ObservableCollection<SPQueryNode> GetRelationsByDirection(XmlElement oXmlElement)
         {
-            int[] Invertindex;
-            bool bSwiched = false;
+            int[] invertIndexes;
+            bool bSwitched = false;
             FilteredRel oFilteredRel = null;
 
             SPQueryNode o1SPQueryNode = null;
@@ -1560,12 +1560,12 @@ namespace JALVAVEL.QueryEngine
 
             }
 
-            Invertindex = this.GetInvertIndexs(_Rel_Type);
+            invertIndexes = this.GetInvertIndexes(_Rel_Type);
             string[] oDirection = this.GetPathDirection(_Source_Value, _Relation_Value);
 
             // INVERT indexes from Rel_Type are 1-based positions in the path. Each marked segment
             // gets an "INVERT_" prefix, which is read back in the loop below.
-            foreach (int _Idx in Invertindex)
+            foreach (int _Idx in invertIndexes)
             {
                 oDirection[_Idx - 1] = "INVERT_" + oDirection[_Idx - 1];
             }
@@ -1660,49 +1660,49 @@ namespace JALVAVEL.QueryEngine
             foreach (string item in oDirection)
             {
                 oFilteredRel = null;
-                String _relTypeID = item;
+                String _relID = item;
 
-                if (_relTypeID.StartsWith("INVERT_"))
+                if (_relID.StartsWith("INVERT_"))
                 {
                     bInvertFlag = true;
-                    _relTypeID = _relTypeID.Replace("INVERT_", string.Empty);
+                    _relID = _relID.Replace("INVERT_", string.Empty);
                 }
 
                 // A path segment starting with "-" is a filtered relationship id. It is resolved
                 // to its real relationship id plus a FilteredRel carrying the attribute, operator
                 // and value.
-                if (_relTypeID.Trim().StartsWith("-"))
+                if (_relID.Trim().StartsWith("-"))
                 {
-                    OrmRecord _tmpAttRow = DataPileHelper.Instance.GetFilterRelByID(_relTypeID.Trim().Substring(1));
-                    _relTypeID = _tmpAttRow["relationshipid"].ToString();
+                    OrmRecord oFilterRow = DataPileHelper.Instance.GetFilterRelByID(_relID.Trim().Substring(1));
+                    _relID = oFilterRow["relationshipid"].ToString();
 
                     oFilteredRel = new FilteredRel();
 
-                    oFilteredRel.ID = _tmpAttRow["ID"].ToString();
-                    oFilteredRel.RelationshipID = _tmpAttRow["RelationshipID"].ToString();
+                    oFilteredRel.ID = oFilterRow["ID"].ToString();
+                    oFilteredRel.RelationshipID = oFilterRow["RelationshipID"].ToString();
                     oFilteredRel.Relationship = DataPileHelper.Instance.GetRelationByID(int.Parse(oFilteredRel.RelationshipID));
 
                     // The row names the filtered item; the joins compare its entity.
-                    oFilteredRel.ItemID = DataPileHelper.Instance.GetSourceTable(Convert.ToInt32(_tmpAttRow["ItemID"]));
-                    oFilteredRel.AttributeID = _tmpAttRow["AttributeID"].ToString();
+                    oFilteredRel.ItemID = DataPileHelper.Instance.GetSourceTable(Convert.ToInt32(oFilterRow["ItemID"]));
+                    oFilteredRel.AttributeID = oFilterRow["AttributeID"].ToString();
 
                     // An AttributeValue of the form "op;value" supplies its own operator, e.g.
                     // "<>;5" gives " <> " and "5". A value without ';' uses " = ".
-                    String[] _tmpArray = _tmpAttRow["AttributeValue"].ToString().Split(';');
-                    if (_tmpArray.Count() > 1)
+                    String[] operandAndValue = oFilterRow["AttributeValue"].ToString().Split(';');
+                    if (operandAndValue.Count() > 1)
                     {
-                        oFilteredRel.AttributeValue = _tmpArray[1];
-                        oFilteredRel.Operand = String.Format(" {0} ", _tmpArray[0]);
+                        oFilteredRel.AttributeValue = operandAndValue[1];
+                        oFilteredRel.Operand = String.Format(" {0} ", operandAndValue[0]);
                     }
                     else
                     {
-                        oFilteredRel.AttributeValue = _tmpAttRow["AttributeValue"].ToString();
+                        oFilteredRel.AttributeValue = oFilterRow["AttributeValue"].ToString();
                         oFilteredRel.Operand = " = ";
                     }
 
                 }
 
-                SPRelation rel1 = DataPileHelper.Instance.GetRelationByID(Convert.ToInt32(_relTypeID));
+                SPRelation rel1 = DataPileHelper.Instance.GetRelationByID(Convert.ToInt32(_relID));
 
 
                 rel_1_SourceEntity = rel1.SOURCE_ENTITY;
@@ -1746,7 +1746,7 @@ namespace JALVAVEL.QueryEngine
                         // Self-relation that does not continue from the last node: the chain is
                         // reversed so that the new node can hang off the other end. The
                         // RelationInfo of each node is then moved one step down to match the new
-                        // order. bSwiched later swaps which end receives the source and
+                        // order. bSwitched later swaps which end receives the source and
                         // destination UniqIDs.
                         QueryNodeList = new ObservableCollection<SPQueryNode>(QueryNodeList.Reverse());
                         o2SPQueryNode = QueryNodeList.Last();
@@ -1759,7 +1759,7 @@ namespace JALVAVEL.QueryEngine
                             }
                         }
                         o1SPQueryNode = createQueryNode2(rel1);
-                        bSwiched = true;
+                        bSwitched = true;
                     }
                     else
                     {
@@ -1776,7 +1776,7 @@ namespace JALVAVEL.QueryEngine
                 }
             }
 
-            if (bSwiched)
+            if (bSwitched)
             {
                 QueryNodeList.First().UNIQID = _Destination_UniqID;
                 QueryNodeList.Last().UNIQID = _Source_UniqID;
@@ -1790,7 +1790,7 @@ namespace JALVAVEL.QueryEngine
             return (QueryNodeList);
         }
 
-        private int[] GetInvertIndexs(String sRel_Type)
+        private int[] GetInvertIndexes(String sRel_Type)
         {
             int[] nReturnArray = new int[0];
 
@@ -1973,9 +1973,9 @@ namespace JALVAVEL.QueryEngine
         /// <param name="oRelTreeNodeList"></param>
         void ApplyAttributesToQuery(ObservableCollection<SPQueryNode> oRelTreeNodeList)
         {
-            TreeNode selectetTreeNode = null;
+            TreeNode selectedTreeNode = null;
 
-            TreeNode[] tmpSelectedTreeNode = null;
+            TreeNode[] foundTreeNodes = null;
 
             SPQueryTreeNode oSPQueryTreeNode = null;
 
@@ -1994,7 +1994,7 @@ namespace JALVAVEL.QueryEngine
             }
 
             SPQueryNode[] oQueryNodeArray = oRelTreeNodeList.ToArray();
-            selectetTreeNode = _oItemTreeNodeDictionary[oQueryNodeArray[0].UNIQID];
+            selectedTreeNode = _oItemTreeNodeDictionary[oQueryNodeArray[0].UNIQID];
 
             bool isCreated = false;
             // The loop descends while a child named "ENTITY_REL_NUMBER" exists. At the first
@@ -2002,16 +2002,16 @@ namespace JALVAVEL.QueryEngine
             // bInRelation) or the rest of the chain is created under it.
             do
             {
-                tmpSelectedTreeNode = new TreeNode[0];
+                foundTreeNodes = new TreeNode[0];
 
                 if (i <= oQueryNodeArray.Length - 1
                     && !string.IsNullOrEmpty(oQueryNodeArray[i].ENTITY)
                     && !string.IsNullOrEmpty(oQueryNodeArray[i].REL_NUMBER))
-                    tmpSelectedTreeNode = selectetTreeNode.Nodes.Find(oQueryNodeArray[i].ENTITY + "_" + oQueryNodeArray[i].REL_NUMBER, false);
+                    foundTreeNodes = selectedTreeNode.Nodes.Find(oQueryNodeArray[i].ENTITY + "_" + oQueryNodeArray[i].REL_NUMBER, false);
 
-                if (tmpSelectedTreeNode.Length == 0)
+                if (foundTreeNodes.Length == 0)
                 {
-                    oSPQueryTreeNode = selectetTreeNode as SPQueryTreeNode;
+                    oSPQueryTreeNode = selectedTreeNode as SPQueryTreeNode;
                     // Once all nodes have matched, i points one past the end; stepping back
                     // targets the last node.
                     if (oQueryNodeArray.Length == i)
@@ -2034,7 +2034,7 @@ namespace JALVAVEL.QueryEngine
                                         // In edit mode the raw code or lookup value is read from
                                         // the parent of the target node, which is the table that
                                         // owns the column.
-                                        item.EMSORCETABLE = (selectetTreeNode.Parent as SPQueryTreeNode).QueryNode.ENTITY_NAME + (selectetTreeNode.Parent as SPQueryTreeNode).QueryNode.SEQUENCE_NUMBER;
+                                        item.EMSORCETABLE = (selectedTreeNode.Parent as SPQueryTreeNode).QueryNode.ENTITY_NAME + (selectedTreeNode.Parent as SPQueryTreeNode).QueryNode.SEQUENCE_NUMBER;
                                     }
                                 }
                                 oSPQueryTreeNode.QueryNode.SPAttributs.Add(item);
@@ -2055,12 +2055,12 @@ namespace JALVAVEL.QueryEngine
 
                                     if (item.ATTRIBUTIONTYPE.StartsWith("E") || item.ATTRIBUTIONTYPE.StartsWith("C") || item.ATTRIBUTIONTYPE.StartsWith("L"))
                                     {
-                                        item.EMSORCETABLE = (selectetTreeNode as SPQueryTreeNode).QueryNode.ENTITY_NAME + (selectetTreeNode as SPQueryTreeNode).QueryNode.SEQUENCE_NUMBER;
+                                        item.EMSORCETABLE = (selectedTreeNode as SPQueryTreeNode).QueryNode.ENTITY_NAME + (selectedTreeNode as SPQueryTreeNode).QueryNode.SEQUENCE_NUMBER;
                                     }
                                 }
                             }
-                            selectetTreeNode.Nodes.Add(oSPQueryTreeNode);
-                            selectetTreeNode = oSPQueryTreeNode;
+                            selectedTreeNode.Nodes.Add(oSPQueryTreeNode);
+                            selectedTreeNode = oSPQueryTreeNode;
                             isCreated = true;
 
                         }
@@ -2068,7 +2068,7 @@ namespace JALVAVEL.QueryEngine
                 }
                 else
                 {
-                    selectetTreeNode = tmpSelectedTreeNode[0];
+                    selectedTreeNode = foundTreeNodes[0];
                     i++;
                 }
             } while (!isCreated);
@@ -2078,16 +2078,16 @@ namespace JALVAVEL.QueryEngine
         /// Get all SPQueryTreeNode in the Tree.
         /// </summary>
         /// <param name="oNode"></param>
-        void GetAllQuryNodes(TreeNode oNode)
+        void GetAllQueryNodes(TreeNode oNode)
         {
             if (_AllTreeNodes == null)
             {
                 _AllTreeNodes = new ObservableCollection<TreeNode>();
             }
             _AllTreeNodes.Add(oNode);
-            foreach (TreeNode item1 in oNode.Nodes)
+            foreach (TreeNode oChildNode in oNode.Nodes)
             {
-                GetAllQuryNodes(item1);
+                GetAllQueryNodes(oChildNode);
             }
 
         }
@@ -2097,8 +2097,8 @@ namespace JALVAVEL.QueryEngine
             String s1Item = "";
             String s2Item = "";
 
-            string ReultString = "";
-            string[] strsourcePaths;
+            string ResultString = "";
+            string[] strSourcePaths;
             string[] strDestPaths;
 
             String s1 = OracleTableLength.ToORALength(oSourceQueryNode.ENTITY_NAME + oSourceQueryNode.SEQUENCE_NUMBER);
@@ -2129,26 +2129,26 @@ namespace JALVAVEL.QueryEngine
             // Both column lists arrive comma-terminated, e.g. "A,B,". The last character is
             // dropped and the rest is split, and the lists are paired by position into "s1.A =
             // s2.A AND s1.B = s2.B".
-            strsourcePaths = (s1Item.Substring(0, s1Item.Length - 1)).Split(',');
+            strSourcePaths = (s1Item.Substring(0, s1Item.Length - 1)).Split(',');
             strDestPaths = (s2Item.Substring(0, s2Item.Length - 1)).Split(',');
 
-            for (int i = 0; i <= strsourcePaths.Length - 1; i++)
+            for (int i = 0; i <= strSourcePaths.Length - 1; i++)
             {
-                ReultString = ReultString + s1 + "." + strsourcePaths[i] + " = " + s2 + "." + strDestPaths[i];
-                if (i < strsourcePaths.Length - 1)
+                ResultString = ResultString + s1 + "." + strSourcePaths[i] + " = " + s2 + "." + strDestPaths[i];
+                if (i < strSourcePaths.Length - 1)
                 {
-                    ReultString += " AND ";
+                    ResultString += " AND ";
                 }
 
             }
             if (oDestQueryNode.FilteredRel != null)
             {
                 //Filter in die Beziehungen
-                String _tmpS1 = oDestQueryNode.FilteredRel.Relationship.SOURCE_ENTITY;
-                String _tmpS2 = oDestQueryNode.FilteredRel.Relationship.DEST_ENTITY;
+                String filterSourceEntity = oDestQueryNode.FilteredRel.Relationship.SOURCE_ENTITY;
+                String filterDestEntity = oDestQueryNode.FilteredRel.Relationship.DEST_ENTITY;
 
-                if ((oDestQueryNode.ENTITY.Equals(_tmpS2) && oSourceQueryNode.ENTITY.Equals(_tmpS1)) ||
-                   (oDestQueryNode.ENTITY.Equals(_tmpS1) && oSourceQueryNode.ENTITY.Equals(_tmpS2)))
+                if ((oDestQueryNode.ENTITY.Equals(filterDestEntity) && oSourceQueryNode.ENTITY.Equals(filterSourceEntity)) ||
+                   (oDestQueryNode.ENTITY.Equals(filterSourceEntity) && oSourceQueryNode.ENTITY.Equals(filterDestEntity)))
                 {
 
                     // Numeric filter values are compared as they are. Any other value compares
@@ -2156,41 +2156,41 @@ namespace JALVAVEL.QueryEngine
                     if (StringHelper.IsNumeric(oDestQueryNode.FilteredRel.AttributeValue))
                     {
 
-                        ReultString = ReultString + " AND ";
+                        ResultString = ResultString + " AND ";
 
                         // Self-relation: the filter column is taken from the child alias.
                         // Otherwise it goes on whichever side is the filtered item.
                         if (oSourceQueryNode.ENTITY.Equals(oDestQueryNode.ENTITY))
                         {
-                            ReultString = ReultString + s2 + ".";
+                            ResultString = ResultString + s2 + ".";
                         }
                         else
                             if (oSourceQueryNode.ENTITY.Equals(oDestQueryNode.FilteredRel.ItemID))
                         {
-                            ReultString = ReultString + s1 + ".";
+                            ResultString = ResultString + s1 + ".";
                         }
-                        else ReultString = ReultString + s2 + ".";
+                        else ResultString = ResultString + s2 + ".";
 
-                        ReultString = ReultString +
+                        ResultString = ResultString +
                             DataPileHelper.Instance.GetAttributeNameByID(oDestQueryNode.FilteredRel.AttributeID).Replace(",", "") +
                               oDestQueryNode.FilteredRel.Operand + oDestQueryNode.FilteredRel.AttributeValue;
                     }
                     else
                     {
-                        ReultString = ReultString + " AND  UPPER(";
+                        ResultString = ResultString + " AND  UPPER(";
 
                         if (oSourceQueryNode.ENTITY.Equals(oDestQueryNode.ENTITY))
                         {
-                            ReultString = ReultString + s2 + ".";
+                            ResultString = ResultString + s2 + ".";
                         }
                         else
                             if (oSourceQueryNode.ENTITY.Equals(oDestQueryNode.FilteredRel.ItemID))
                         {
-                            ReultString = ReultString + s1 + ".";
+                            ResultString = ResultString + s1 + ".";
                         }
-                        else ReultString = ReultString + s2 + ".";
+                        else ResultString = ResultString + s2 + ".";
 
-                        ReultString = ReultString +
+                        ResultString = ResultString +
                             DataPileHelper.Instance.GetAttributeNameByID(oDestQueryNode.FilteredRel.AttributeID).Replace(",", "") +
                              ")" + oDestQueryNode.FilteredRel.Operand + oDestQueryNode.FilteredRel.AttributeValue;
                     }
@@ -2200,24 +2200,24 @@ namespace JALVAVEL.QueryEngine
             if (oSourceQueryNode.FilteredRel != null)
             {
 
-                String _tmpS1 = oSourceQueryNode.FilteredRel.Relationship.SOURCE_ENTITY;
-                String _tmpS2 = oSourceQueryNode.FilteredRel.Relationship.DEST_ENTITY;
-                if ((oDestQueryNode.ENTITY.Equals(_tmpS2) && oSourceQueryNode.ENTITY.Equals(_tmpS1)) ||
-                   (oDestQueryNode.ENTITY.Equals(_tmpS1) && oSourceQueryNode.ENTITY.Equals(_tmpS2)))
+                String filterSourceEntity = oSourceQueryNode.FilteredRel.Relationship.SOURCE_ENTITY;
+                String filterDestEntity = oSourceQueryNode.FilteredRel.Relationship.DEST_ENTITY;
+                if ((oDestQueryNode.ENTITY.Equals(filterDestEntity) && oSourceQueryNode.ENTITY.Equals(filterSourceEntity)) ||
+                   (oDestQueryNode.ENTITY.Equals(filterSourceEntity) && oSourceQueryNode.ENTITY.Equals(filterDestEntity)))
                 {
 
                     if (StringHelper.IsNumeric(oSourceQueryNode.FilteredRel.AttributeValue))
                     {
-                        ReultString = ReultString + " AND ";
+                        ResultString = ResultString + " AND ";
 
                         if (oSourceQueryNode.ENTITY.Equals(oDestQueryNode.ENTITY))
-                            ReultString = ReultString + s2 + ".";
+                            ResultString = ResultString + s2 + ".";
                         else
                             if (oDestQueryNode.ENTITY.Equals(oSourceQueryNode.FilteredRel.ItemID))
-                            ReultString = ReultString + s2 + ".";
-                        else ReultString = ReultString + s1 + ".";
+                            ResultString = ResultString + s2 + ".";
+                        else ResultString = ResultString + s1 + ".";
 
-                        ReultString = ReultString +
+                        ResultString = ResultString +
                             DataPileHelper.Instance.GetAttributeNameByID(oSourceQueryNode.FilteredRel.AttributeID).Replace(",", "") +
                               oSourceQueryNode.FilteredRel.Operand + oSourceQueryNode.FilteredRel.AttributeValue;
                     }
@@ -2225,16 +2225,16 @@ namespace JALVAVEL.QueryEngine
                     {
                         // The source-side text filter also applies RTRIM, which the
                         // destination-side branch above does not.
-                        ReultString = ReultString + " AND  UPPER(RTRIM(";
+                        ResultString = ResultString + " AND  UPPER(RTRIM(";
 
                         if (oSourceQueryNode.ENTITY.Equals(oDestQueryNode.ENTITY))
-                            ReultString = ReultString + s2 + ".";
+                            ResultString = ResultString + s2 + ".";
                         else
                             if (oDestQueryNode.ENTITY.Equals(oSourceQueryNode.FilteredRel.ItemID))
-                            ReultString = ReultString + s2 + ".";
-                        else ReultString = ReultString + s1 + ".";
+                            ResultString = ResultString + s2 + ".";
+                        else ResultString = ResultString + s1 + ".";
 
-                        ReultString = ReultString +
+                        ResultString = ResultString +
                             DataPileHelper.Instance.GetAttributeNameByID(oSourceQueryNode.FilteredRel.AttributeID).Replace(",", "") +
                               "))" + oSourceQueryNode.FilteredRel.Operand + oSourceQueryNode.FilteredRel.AttributeValue;
                     }
@@ -2244,7 +2244,7 @@ namespace JALVAVEL.QueryEngine
 
             }
 
-            return (ReultString);
+            return (ResultString);
         }
 
         #endregion privateMethods
