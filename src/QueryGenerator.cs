@@ -36,7 +36,7 @@ namespace JALVAVEL.QueryEngine
         private Dictionary<String, ObservableCollection<SPQueryNode>> _SPQueryNodeHistoryList;
         private ObservableCollection<TreeNode> _AllTreeNodes = null;
 
-        private int _nIndex = 0, _nNextIndex = 0;
+        private int _nNextIndex = 0;
 
         private Boolean _alreadyDisposed;
 
@@ -277,23 +277,23 @@ namespace JALVAVEL.QueryEngine
             {
                 if (GetXMLAttributeValue(oXmlModel, "OrderByPKDirection").Equals("1"))
                 {
-                    (((_oItemTreeNodeDictionary[GetXMLAttributeValue(oXmlModel, "UniqID")]) as SPQueryTreeNode).QueryNode.OrderByPKDirection) = SortOrder.Ascending;
+                    (_oItemTreeNodeDictionary[GetXMLAttributeValue(oXmlModel, "UniqID")] as SPQueryTreeNode).QueryNode.OrderByPKDirection = SortOrder.Ascending;
                 }
                 if (GetXMLAttributeValue(oXmlModel, "OrderByPKDirection").Equals("2"))
                 {
-                    (((_oItemTreeNodeDictionary[GetXMLAttributeValue(oXmlModel, "UniqID")]) as SPQueryTreeNode).QueryNode.OrderByPKDirection) = SortOrder.Descending;
+                    (_oItemTreeNodeDictionary[GetXMLAttributeValue(oXmlModel, "UniqID")] as SPQueryTreeNode).QueryNode.OrderByPKDirection = SortOrder.Descending;
                 }
                 if (GetXMLAttributeValue(oXmlModel, "OrderByPKs").Equals("True"))
                 {
-                    ((_oItemTreeNodeDictionary[GetXMLAttributeValue(oXmlModel, "UniqID")]) as SPQueryTreeNode).QueryNode.OrderByPKs = true;
+                    (_oItemTreeNodeDictionary[GetXMLAttributeValue(oXmlModel, "UniqID")] as SPQueryTreeNode).QueryNode.OrderByPKs = true;
                 }
                 if (GetXMLAttributeValue(oXmlModel, "ExcludeEmptyRows").Equals("True", StringComparison.OrdinalIgnoreCase))
                 {
-                    ((_oItemTreeNodeDictionary[GetXMLAttributeValue(oXmlModel, "UniqID")]) as SPQueryTreeNode).QueryNode.ExcludeEmptyRow = true;
+                    (_oItemTreeNodeDictionary[GetXMLAttributeValue(oXmlModel, "UniqID")] as SPQueryTreeNode).QueryNode.ExcludeEmptyRow = true;
                 }
                 if (GetXMLAttributeValue(oXmlModel, "OnlyItemsFromThisLevel").Equals("True"))
                 {
-                    ((_oItemTreeNodeDictionary[GetXMLAttributeValue(oXmlModel, "UniqID")]) as SPQueryTreeNode).QueryNode.OnlyItemsFromThisLevel = true;
+                    (_oItemTreeNodeDictionary[GetXMLAttributeValue(oXmlModel, "UniqID")] as SPQueryTreeNode).QueryNode.OnlyItemsFromThisLevel = true;
                 }
             }
         }
@@ -451,7 +451,7 @@ namespace JALVAVEL.QueryEngine
                 _Item.UNIQID = oItemType.GetAttributeNode("UniqID").Value;
                 _Item.SEQUENCE_NUMBER = "_0";
                 _Item.REL_NUMBER = "";
-                _Item.OrderByPKs = oItemType.GetAttributeNode("OrderByPKs").Value.ToUpper() == "TRUE" ? true : false;
+                _Item.OrderByPKs = oItemType.GetAttributeNode("OrderByPKs").Value.ToUpper() == "TRUE";
                 // Any value other than "1" means descending.
                 _Item.OrderByPKDirection = oItemType.GetAttributeNode("OrderByPKDirection").Value == "1" ? SortOrder.Ascending : SortOrder.Descending;
                 _Item.ENTITY = oItemType.GetAttributeNode("EntityID").Value;
@@ -542,12 +542,12 @@ namespace JALVAVEL.QueryEngine
                         }
                         // A temporary Relation element, with no destination, is built so the
                         // attribute path can be expanded by GetRelationsByDirection.
-                        oXmlSource.SetAttribute("ID", oXmlAttributeModel.GetAttributeNode("ID").Value.ToString());
-                        oXmlSource.SetAttribute("Source_UniqID", oXmlModel.GetAttributeNode("UniqID").Value.ToString());
+                        oXmlSource.SetAttribute("ID", oXmlAttributeModel.GetAttributeNode("ID").Value);
+                        oXmlSource.SetAttribute("Source_UniqID", oXmlModel.GetAttributeNode("UniqID").Value);
                         oXmlSource.SetAttribute("Source_Value", oXmlModel.GetAttributeNode("EntityID").Value);
                         oXmlSource.SetAttribute("Destination_UniqID", "");
                         oXmlSource.SetAttribute("Destination_Value", "");
-                        oXmlSource.SetAttribute("Relation_Value", oXmlAttributeModel.GetAttributeNode("PATH").Value.ToString());
+                        oXmlSource.SetAttribute("Relation_Value", oXmlAttributeModel.GetAttributeNode("PATH").Value);
 
                         RelationNodes = GetRelationsByDirection(oXmlSource);
                         oNewAttribut = createAttribute(oXmlAttributeModel, oXmlModel);
@@ -653,12 +653,12 @@ namespace JALVAVEL.QueryEngine
                 XmlAttribute xmlAttributeIsMixed = oAttribute.GetAttributeNode("IsMixedModeLookup");
                 if (xmlAttributeIsMixed != null && xmlAttributeIsMixed.Value != null)
                 {
-                    _returnAttribut.IsMixedModeLookup = bool.Parse(xmlAttributeIsMixed.Value.ToString());
+                    _returnAttribut.IsMixedModeLookup = bool.Parse(xmlAttributeIsMixed.Value);
                 }
             }
 
             _returnAttribut.Sequence = int.Parse(GetXMLAttributeValue(oAttribute, "Seq"));
-            _returnAttribut.IsShow = bool.Parse(oAttribute.GetAttributeNode("IsShow").Value.ToString());
+            _returnAttribut.IsShow = bool.Parse(oAttribute.GetAttributeNode("IsShow").Value);
 
             _returnAttribut.ATTRIBUTIONID = int.Parse(DataPileHelper.Instance.GetAttributionID(_returnAttribut.ID));
             _returnAttribut.ATTRIBUTEID = DataPileHelper.Instance.GetAttributeIDByAttributionID(_returnAttribut.ATTRIBUTIONID);
@@ -734,7 +734,7 @@ namespace JALVAVEL.QueryEngine
                 //                 Value="43234" />
                 foreach (XmlElement oXmlFieldFilterElement in filterXmlElement.SelectNodes("FieldFilters/FieldFilter"))
                 {
-                    _returnAttribut.Filter.FieldFilters.Add(new SPFieldFilter((GetXMLAttributeValue(oXmlFieldFilterElement, "IsCaseSensitive") == "True" ? true : false),
+                    _returnAttribut.Filter.FieldFilters.Add(new SPFieldFilter(GetXMLAttributeValue(oXmlFieldFilterElement, "IsCaseSensitive") == "True",
                                                                 (SPFilterOperator)Enum.Parse(typeof(SPFilterOperator), GetXMLAttributeValue(oXmlFieldFilterElement, "Operator"), true),
                                                                 GetXMLAttributeValue(oXmlFieldFilterElement, "Value"),
                                                                 (SPFilterCompositionLogicalOperator)Enum.Parse(typeof(SPFilterCompositionLogicalOperator), GetXMLAttributeValue(oXmlFieldFilterElement, "LogicalOperator"), true)));
@@ -924,8 +924,6 @@ namespace JALVAVEL.QueryEngine
         {
             OrmRecord oLookUpTable = null;
 
-            long nLUTIndex = 0;
-
             StringBuilder sSection = new System.Text.StringBuilder();
 
             this.CollectAllAttribute();
@@ -983,7 +981,6 @@ namespace JALVAVEL.QueryEngine
                 {
 
                     oLookUpTable = DataPileHelper.Instance.GetLookUpTableByID(attribut.Value.ATTRIBUTIONTYPE.Substring(1));
-                    nLUTIndex++;
                     if ((QueryModeProperty == QueryMode.EditMode))
                     {
                         sSection.Append(OracleTableLength.ToORALength(attribut.Value.EMSORCETABLE));
@@ -1110,7 +1107,7 @@ namespace JALVAVEL.QueryEngine
                         {
                             attribut.Value.LUTAttributeUniqName = string.Format("{0}{1}",
                                 StringHelper.ReplaceSpecialCharacters(attribut.Value.LUTPrimarykey),
-                                duplicate.ToString());
+                                duplicate);
                         }
 
                     }
@@ -1125,13 +1122,13 @@ namespace JALVAVEL.QueryEngine
                         {
                             duplicate++;
                             candidateEditAlias = string.Format("{0}{1}",
-                                baseAlias, duplicate.ToString());
+                                baseAlias, duplicate);
                         }
                         if (duplicate > 0)
                         {
                             attribut.Value.LUTAttributeUniqName = string.Format("{0}{1}",
                                 baseAlias,
-                                duplicate.ToString());
+                                duplicate);
                         }
                     }
                 }
@@ -1320,8 +1317,6 @@ namespace JALVAVEL.QueryEngine
             }
             if (attType.StartsWith("L"))
             {
-                // _nIndex is incremented but not read anywhere.
-                _nIndex++;
                 OrmRecord oLookUpTable = DataPileHelper.Instance.GetLookUpTableByID(oSPAttribut.ATTRIBUTIONTYPE.Substring(1));
 
                 oSPAttribut.SQL =
@@ -1448,7 +1443,7 @@ namespace JALVAVEL.QueryEngine
 
                                         sSection += " ON ";
 
-                                        sSection += OracleTableLength.ToORALength(oSPQueryTreeNode.QueryNode.ENTITY_NAME.Replace(",", "") + oSPQueryTreeNode.QueryNode.SEQUENCE_NUMBER) + "." +oSPAttribut.UNIQNAME + " = " + OracleTableLength.ToORALength(oNode.QueryNode.ENTITY_NAME.Replace(",", "") + oNode.QueryNode.SEQUENCE_NUMBER) + "." + oSourceQueryNodePrimaryKeys[0].ToString();
+                                        sSection += OracleTableLength.ToORALength(oSPQueryTreeNode.QueryNode.ENTITY_NAME.Replace(",", "") + oSPQueryTreeNode.QueryNode.SEQUENCE_NUMBER) + "." +oSPAttribut.UNIQNAME + " = " + OracleTableLength.ToORALength(oNode.QueryNode.ENTITY_NAME.Replace(",", "") + oNode.QueryNode.SEQUENCE_NUMBER) + "." + oSourceQueryNodePrimaryKeys[0];
                                     }
                                 }
                             }
@@ -1553,8 +1548,8 @@ namespace JALVAVEL.QueryEngine
             {
                 _Relation_Value = GetXMLAttributeValue(oXmlElement, "Relation_Value");
                 _Source_Value = GetXMLAttributeValue(oXmlElement, "Source_Value");
-                _Source_UniqID = GetXMLAttributeValue(oXmlElement, "Source_UniqID"); ;
-                _Destination_UniqID = GetXMLAttributeValue(oXmlElement, "Destination_UniqID"); ;
+                _Source_UniqID = GetXMLAttributeValue(oXmlElement, "Source_UniqID");
+                _Destination_UniqID = GetXMLAttributeValue(oXmlElement, "Destination_UniqID");
                 sMetod = GetXMLAttributeValue(oXmlElement, "Metod");
                 _Rel_Type = GetXMLAttributeValue(oXmlElement, "Rel_Type");
 
@@ -1589,7 +1584,7 @@ namespace JALVAVEL.QueryEngine
                // The name list is built as "A,B," and Substring(1, Length-1) keeps everything from
                // the second character onward.
                oSPQueryNode.ENTITY_INDEX_NAME = sReturn.Substring(1, sReturn.Length - 1);
-               oSPQueryNode.CORATT_NAME = DataPileHelper.Instance.GetAttrNameByCorAtt(RowData.SOURCE_CORATT.ToString());
+               oSPQueryNode.CORATT_NAME = DataPileHelper.Instance.GetAttrNameByCorAtt(RowData.SOURCE_CORATT);
 
                oSPQueryNode.METOD = sMetod;
 
@@ -1793,8 +1788,6 @@ namespace JALVAVEL.QueryEngine
         private int[] GetInvertIndexes(String sRel_Type)
         {
             int[] nReturnArray = new int[0];
-
-            string[] sTmpArray;
 
             if (sRel_Type.StartsWith("INVERT"))
             {
