@@ -30,7 +30,7 @@ namespace JALVAVEL.QueryEngine
         private static volatile DataPileHelper _instance;
         #endregion
 
-        #region Contructor
+        #region Constructor
 
         OrmExecuter _OrmExecuter;
 
@@ -60,7 +60,7 @@ namespace JALVAVEL.QueryEngine
         }
 
         #endregion
-        #region Data Peroperties
+        #region Data Properties
 
         public DataSet mdSPDataSet { get; set; }
 
@@ -411,7 +411,6 @@ namespace JALVAVEL.QueryEngine
                 }
             }
             tbl_data.Dispose();
-            tbl_data = null;			
 		}
         }
 
@@ -596,7 +595,7 @@ namespace JALVAVEL.QueryEngine
                 // The column index is taken from the first record, which assumes every record
                 // shares one schema.
                 var nameColumn = Items.Values.ElementAt(0).Schema.IndexOf("name");
-                OrmRecord item = Items.Values.FirstOrDefault(item1 => item1[nameColumn].Equals(sName));
+                OrmRecord item = Items.Values.FirstOrDefault(record => record[nameColumn].Equals(sName));
                 oSPItem = new SPItem();
                 oSPItem.ItemID = item["ID"].ToString();
                 oSPItem.ItemUniqID = Guid.NewGuid().ToString("N");
@@ -752,13 +751,13 @@ namespace JALVAVEL.QueryEngine
 
         #endregion
 
-        #region ributs lists
+        #region Lists
 
         public ObservableCollection<SPQuryItem> GetQueryList
         {
             get
             {
-                ObservableCollection<SPQuryItem> _oSPQuryItems = null;
+                ObservableCollection<SPQuryItem> oSPQuryItems = null;
                 try
                 {
                     if (mdSPDataSet.Tables["template_query_definition"] == null)
@@ -766,14 +765,14 @@ namespace JALVAVEL.QueryEngine
                         PopulateDataPileSet("template_query_definition");
                     }
                     SPQuryItem oSPQuryItem = null;
-                    _oSPQuryItems = new ObservableCollection<SPQuryItem>();
+                    oSPQuryItems = new ObservableCollection<SPQuryItem>();
 
                     foreach (DataRow item in mdSPDataSet.Tables["template_query_definition"].Rows)
                     {
                         oSPQuryItem = new SPQuryItem();
                         oSPQuryItem.QueryID = item["template_query_definition_id"].ToString();
                         oSPQuryItem.QueryName = item["template_query_name"].ToString();
-                        _oSPQuryItems.Add(oSPQuryItem);
+                        oSPQuryItems.Add(oSPQuryItem);
                         
                     }
 
@@ -782,7 +781,7 @@ namespace JALVAVEL.QueryEngine
                 {
                     mdLastErrorMsg = ex.Message;
                 }
-                return _oSPQuryItems;
+                return oSPQuryItems;
             }
 
         }
@@ -827,8 +826,7 @@ namespace JALVAVEL.QueryEngine
         public string GetEntityIdenAtt(string sEntityID)
         {
             string entityIden = string.Empty;
-            string sSql = string.Empty;
-            sSql = "SELECT ITEMATTRIBUTIONS.ID FROM ENTITIES INNER JOIN UNIQUEATTS ON UNIQUEATTS.entity_number=ENTITIES.entity_number INNER JOIN ATTRIBUTES ON ATTRIBUTES.attribute_number=UNIQUEATTS.attribute_number INNER JOIN ITEMATTRIBUTIONS ON ITEMATTRIBUTIONS.attributionid=UNIQUEATTS.id INNER JOIN ITEM ON ENTITIES.entity_number=ITEM.sourcetable WHERE UNIQUEATTS.entity_number=" + Convert.ToInt32(sEntityID) + " AND UNIQUEATTS.attribute_number=ENTITIES.entity_iden_atts AND ITEMATTRIBUTIONS.itemid=item.id";
+            string sSql = "SELECT ITEMATTRIBUTIONS.ID FROM ENTITIES INNER JOIN UNIQUEATTS ON UNIQUEATTS.entity_number=ENTITIES.entity_number INNER JOIN ATTRIBUTES ON ATTRIBUTES.attribute_number=UNIQUEATTS.attribute_number INNER JOIN ITEMATTRIBUTIONS ON ITEMATTRIBUTIONS.attributionid=UNIQUEATTS.id INNER JOIN ITEM ON ENTITIES.entity_number=ITEM.sourcetable WHERE UNIQUEATTS.entity_number=" + Convert.ToInt32(sEntityID) + " AND UNIQUEATTS.attribute_number=ENTITIES.entity_iden_atts AND ITEMATTRIBUTIONS.itemid=item.id";
             var result = OrmCommandRawHelper.Raw(_OrmExecuter.Session, sSql);
             DataTable oDataTable = result.GetDataTable();
             result.Dispose();
@@ -939,20 +937,20 @@ namespace JALVAVEL.QueryEngine
                 + QuoteFix(sItemID) + "' AND ITEMATTRIBUTIONS.READONLYMASK <> 9 ORDER BY ITEMATTRIBUTIONS.DISPLAYNAME";
 
 
-            ObservableCollection<SPAttribut> _oSPAttributs = null;
+            ObservableCollection<SPAttribut> oSPAttributs = null;
             try
             {
                 var cmd =
                     OrmCommandRawHelper.Raw(_OrmExecuter.Session, strSql);
-                DataTable _tbl_data = cmd.GetDataTable();
+                DataTable tbl_data = cmd.GetDataTable();
                 cmd.Dispose();
                 // An unknown item makes oSPItem null, so the first row throws and the list stays
                 // empty.
                 SPItem oSPItem = GetItemByID(Convert.ToInt32(sItemID));
                 SPAttribut oSPAttribut = null;
-                _oSPAttributs = new ObservableCollection<SPAttribut>();
+                oSPAttributs = new ObservableCollection<SPAttribut>();
 
-                foreach (DataRow item in _tbl_data.Rows)
+                foreach (DataRow item in tbl_data.Rows)
                 {
                     oSPAttribut = new SPAttribut();
                     oSPAttribut.UniqID = Guid.NewGuid().ToString("N");
@@ -976,7 +974,7 @@ namespace JALVAVEL.QueryEngine
                         oSPAttribut.DependentAttName = GetAttributeNameByID(oSPAttribut.DependentAttID);
                     }
 
-                    _oSPAttributs.Add(oSPAttribut);
+                    oSPAttributs.Add(oSPAttribut);
 
                 }
             }
@@ -984,14 +982,14 @@ namespace JALVAVEL.QueryEngine
             {
                 mdLastErrorMsg = ex.Message;
             }
-            if (_oSPAttributs == null)
+            if (oSPAttributs == null)
             {
                 return new ObservableCollection<SPAttribut>();
             }
-            _oSPAttributs =
+            oSPAttributs =
                 new ObservableCollection<SPAttribut>(
-                    _oSPAttributs.OrderBy(element => element.Category).ThenBy(element => element.DISPLAYNAME).ToList());
-            return _oSPAttributs;
+                    oSPAttributs.OrderBy(element => element.Category).ThenBy(element => element.DISPLAYNAME).ToList());
+            return oSPAttributs;
         }
 
         /// <summary>
@@ -1107,7 +1105,7 @@ namespace JALVAVEL.QueryEngine
             string[] sAtts = sID.Split(',');
             foreach (string item in sAtts)
             {
-                retVal += Attributes[Convert.ToInt32(item)]["attribute_name"] + (",");
+                retVal += Attributes[Convert.ToInt32(item)]["attribute_name"] + ",";
             }
 
             return retVal;
@@ -1124,12 +1122,12 @@ namespace JALVAVEL.QueryEngine
             if (!string.IsNullOrEmpty(sCorAtt))
             {
                 string[] sAtts = sCorAtt.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-                var attributeNumber = UniqueAtts.Values.ElementAt(0).Schema.IndexOf("attribute_number");
+                var attributeNumberColumn = UniqueAtts.Values.ElementAt(0).Schema.IndexOf("attribute_number");
                 foreach (string item in sAtts)
                 {
-                    var c_item = Convert.ToInt32(item);
-                    retVal += UniqueAtts.Values.FirstOrDefault(x => Convert.ToInt32(x[attributeNumber]) == c_item)[
-                        "unique_name"] + (",");
+                    var attributeNumber = Convert.ToInt32(item);
+                    retVal += UniqueAtts.Values.FirstOrDefault(x => Convert.ToInt32(x[attributeNumberColumn]) == attributeNumber)[
+                        "unique_name"] + ",";
                 }
             }
             return retVal;
@@ -1159,17 +1157,17 @@ namespace JALVAVEL.QueryEngine
             OrmRecord entity = null;
             // If the '-' segment names a missing filter, GetFilterRelByID returns null and the
             // indexer below throws to the caller.
-            if (sRelIDs[sRelIDs.GetUpperBound(0)].ToString().StartsWith("-"))
+            if (sRelIDs[sRelIDs.GetUpperBound(0)].StartsWith("-"))
             {
 
-                OrmRecord oRow = GetFilterRelByID(sRelIDs[sRelIDs.GetUpperBound(0)].ToString().Substring(1));
+                OrmRecord oRow = GetFilterRelByID(sRelIDs[sRelIDs.GetUpperBound(0)].Substring(1));
                 retVal = GetSourceTable(int.Parse(oRow["itemid"].ToString()));
             }
             else
             {
                 // Zero or a negative value without a '-' prefix leaves entity null, so an empty
                 // string is returned.
-                if (int.Parse(sRelIDs[sRelIDs.GetUpperBound(0)].ToString()) > 0)
+                if (int.Parse(sRelIDs[sRelIDs.GetUpperBound(0)]) > 0)
                 {
                     row =
                         mdSPDataSet.Tables["RELATIONSHIPS"].Select("REL_NUMBER='" + sRelIDs[sRelIDs.GetUpperBound(0)] +
@@ -1201,9 +1199,7 @@ namespace JALVAVEL.QueryEngine
 
         public string GetEntityName(string sEntity)
         {
-            string retVal = "";
-            retVal = Entities[Convert.ToInt32(sEntity)]["ENTITY_NAME"].ToString();
-            return retVal;
+            return Entities[Convert.ToInt32(sEntity)]["ENTITY_NAME"].ToString();
         }
 
         public ObservableCollection<SPAttribut> GetEntityIndexList(string sEntity)
@@ -1244,10 +1240,7 @@ namespace JALVAVEL.QueryEngine
 
         public string GetAttributionID(int sID)
         {
-            string retVal = null;
-            retVal = ItemAttributions[sID]["AttributionID"].ToString();
-            
-            return retVal;
+            return ItemAttributions[sID]["AttributionID"].ToString();
         }
 
         public string GetAttributeDataType(int AttributionID)
@@ -1289,8 +1282,8 @@ namespace JALVAVEL.QueryEngine
             string retVal = null;
             try
             {
-                var attributeNumber = UniqueAtts.Values.ElementAt(0).Schema.IndexOf("ATTRIBUTE_NUMBER");
-                retVal = UniqueAtts.Values.FirstOrDefault(x => x[attributeNumber].ToString().Equals(AttributeID))["ID"].ToString();
+                var attributeNumberColumn = UniqueAtts.Values.ElementAt(0).Schema.IndexOf("ATTRIBUTE_NUMBER");
+                retVal = UniqueAtts.Values.FirstOrDefault(x => x[attributeNumberColumn].ToString().Equals(AttributeID))["ID"].ToString();
             }
             catch (Exception ex)
             {
@@ -1307,7 +1300,6 @@ namespace JALVAVEL.QueryEngine
         /// </summary>
         public void UpdateCodeListsInfo(SPAttribut oSPAttribut)
         {
-            ObservableCollection<EnumItem> oCodeLists = new ObservableCollection<EnumItem>();
             try
             {
                 if (oSPAttribut != null)
@@ -1429,14 +1421,14 @@ namespace JALVAVEL.QueryEngine
                         result.Dispose();
                         EnumItem item = null;
 
-                        foreach (DataRow row2 in lookupTable.Rows)
+                        foreach (DataRow lookupRow in lookupTable.Rows)
                         {
                             item = new EnumItem();
                             // If the key spans several attributes, sPrimarykey is a comma list,
                             // not a column name, so this indexer throws and the list comes back
                             // empty.
-                            item.ID = row2[sPrimarykey].ToString();
-                            item.Value = row2[sAttributeName].ToString();
+                            item.ID = lookupRow[sPrimarykey].ToString();
+                            item.Value = lookupRow[sAttributeName].ToString();
                             oCodeLists.Add(item);
                         }
                         }
@@ -1452,11 +1444,11 @@ namespace JALVAVEL.QueryEngine
 
                         var cmd =
                             OrmCommandRawHelper.Raw(_OrmExecuter.Session, sqlAllCodeListsString);
-                        DataTable _tbl_data = cmd.GetDataTable();
+                        DataTable tbl_data = cmd.GetDataTable();
                         cmd.Dispose();
 
                         EnumItem item = null;
-                        foreach (DataRow row in _tbl_data.Rows)
+                        foreach (DataRow row in tbl_data.Rows)
                         {
                             item = new EnumItem();
                             item.ID = row["codelist_index"].ToString();
@@ -1491,7 +1483,7 @@ namespace JALVAVEL.QueryEngine
         
         #endregion
 
-        #region SoruceDedt Path Check
+        #region SourceDest Path Check
         /// <summary>
         /// Returns the relations whose non-empty stored path fails CheckPath. An item missing from
         /// Items makes CheckPath throw.
@@ -1520,8 +1512,8 @@ namespace JALVAVEL.QueryEngine
         private bool CheckPath(DataRow oDataRow)
         {
             ObservableCollection<SPRelation> oSPRelations = new ObservableCollection<SPRelation>();
-            string sParentEnity = GetItemByID(Convert.ToInt32(oDataRow["PARENTITEMID"])).EntityID;
-            string sChildEntyt = GetItemByID(Convert.ToInt32(oDataRow["CHILDITEMID"])).EntityID;
+            string sParentEntity = GetItemByID(Convert.ToInt32(oDataRow["PARENTITEMID"])).EntityID;
+            string sChildEntity = GetItemByID(Convert.ToInt32(oDataRow["CHILDITEMID"])).EntityID;
             string sPath = oDataRow["PATH"].ToString();
             bool bCheckPathStatus = true;
             bool bSourceMatchStatus = true;
@@ -1535,10 +1527,10 @@ namespace JALVAVEL.QueryEngine
                 }
                 bCheckPathStatus = false;
                 bSourceMatchStatus = false;
-                if (oSPRelations.First().SOURCE_ENTITY.Equals(sParentEnity) || oSPRelations.First().DEST_ENTITY.Equals(sParentEnity))
+                if (oSPRelations.First().SOURCE_ENTITY.Equals(sParentEntity) || oSPRelations.First().DEST_ENTITY.Equals(sParentEntity))
                 {
                     bSourceMatchStatus = true;
-                    if (oSPRelations.Last().SOURCE_ENTITY.Equals(sChildEntyt) || oSPRelations.Last().DEST_ENTITY.Equals(sChildEntyt))
+                    if (oSPRelations.Last().SOURCE_ENTITY.Equals(sChildEntity) || oSPRelations.Last().DEST_ENTITY.Equals(sChildEntity))
                     {
                         bCheckPathStatus = true;
                     }
@@ -1548,9 +1540,9 @@ namespace JALVAVEL.QueryEngine
                 // missed the child, the reversed check is skipped and the path fails.
                 if (!bCheckPathStatus && !bSourceMatchStatus)
                 {
-                    if (oSPRelations.Last().SOURCE_ENTITY.Equals(sParentEnity) || oSPRelations.Last().DEST_ENTITY.Equals(sParentEnity))
+                    if (oSPRelations.Last().SOURCE_ENTITY.Equals(sParentEntity) || oSPRelations.Last().DEST_ENTITY.Equals(sParentEntity))
                     {
-                        if (oSPRelations.First().SOURCE_ENTITY.Equals(sChildEntyt) || oSPRelations.First().DEST_ENTITY.Equals(sChildEntyt))
+                        if (oSPRelations.First().SOURCE_ENTITY.Equals(sChildEntity) || oSPRelations.First().DEST_ENTITY.Equals(sChildEntity))
                         {
                             bCheckPathStatus = true;
                         }
