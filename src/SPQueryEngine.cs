@@ -83,7 +83,7 @@ namespace JALVAVEL.QueryEngine
                 // Reset before each query so nothing left over from the previous call leaks into
                 // this one.
                 _oQueryGenerator.InitQueryGenerator();
-                var _oQueryResult = new QueryResult();
+                var oQueryResult = new QueryResult();
                 // A null query object gives an empty result, not null.
                 if (oSPQueryObject != null)
                 {
@@ -91,21 +91,21 @@ namespace JALVAVEL.QueryEngine
                     // The definition must have its IDs resolved and written back before SQL is
                     // generated, because the generator reads the updated document.
                     ConsummateXML(oSPQueryObject.QueryDefinitionXml);
-                    _oQueryResult.SQL = _oQueryGenerator.GenerateSQL(_oXmlDocument);
+                    oQueryResult.SQL = _oQueryGenerator.GenerateSQL(_oXmlDocument);
 
                     // Built after GenerateSQL, since it depends on the state that call leaves
                     // behind.
                     var QueryDictionaryAttributs = _oQueryGenerator.GenerateQuerystructure();
                     foreach (KeyValuePair<string, SPAttribut> keyValuePair in QueryDictionaryAttributs)
                     {
-                        _oQueryResult.QueryStructureDic.Add(keyValuePair.Key, keyValuePair.Value);
+                        oQueryResult.QueryStructureDic.Add(keyValuePair.Key, keyValuePair.Value);
                     }
-                    _oQueryResult.QueryDefinitionXML = _oXmlDocument;
+                    oQueryResult.QueryDefinitionXML = _oXmlDocument;
                     if (isReorder)
-                    { SetDisplayIndex(_oQueryResult); }
-                    return _oQueryResult;
+                    { SetDisplayIndex(oQueryResult); }
+                    return oQueryResult;
                 }
-                return _oQueryResult;
+                return oQueryResult;
             }
             catch (Exception ex)
             {
@@ -142,7 +142,7 @@ namespace JALVAVEL.QueryEngine
         private void ConsummateXML(string sXML)
         {
             SPSourceDest oSPSourceDest = null;
-            int lEmyCount = 0;
+            int lExcludeEmptyCount = 0;
             Dictionary<string, XmlElement> itypeDic = new Dictionary<string, XmlElement>();
 
             // A new document on each call; a null resolver stops external entities from being
@@ -164,7 +164,7 @@ namespace JALVAVEL.QueryEngine
                     // as not found.
                     try
                     {
-                        oXmlElementItem.SetAttribute("ItemID", oSPItem.ItemID.ToString());
+                        oXmlElementItem.SetAttribute("ItemID", oSPItem.ItemID);
                     }
                     catch (Exception)
                     {
@@ -180,14 +180,14 @@ namespace JALVAVEL.QueryEngine
                 // attribute is required, since a missing one throws.
                 if (oXmlElementItem.GetAttributeNode("ExcludeEmptyRows").Value.Equals("true", StringComparison.OrdinalIgnoreCase))
                 {
-                    if (lEmyCount > 0)
+                    if (lExcludeEmptyCount > 0)
                     {
                         throw new SPQueryBuilderExption(oXmlElementItem.GetAttributeNode("Name").Value +
                                                         " More then one Item type set as 'Exclude Empty Rows' ");
                     }
-                    lEmyCount++;
+                    lExcludeEmptyCount++;
                 }
-                oXmlElementItem.SetAttribute("EntityID", oSPItem.EntityID.ToString());
+                oXmlElementItem.SetAttribute("EntityID", oSPItem.EntityID);
                 // Duplicate UniqIDs throw. Relations below find their item types through this map.
                 itypeDic.Add(oXmlElementItem.GetAttributeNode("UniqID").Value, oXmlElementItem);
                 string atID = string.Empty;
@@ -222,12 +222,12 @@ namespace JALVAVEL.QueryEngine
                         if (IsMixedModeLookupAttribute != null && IsMixedModeLookupAttribute.Value != null)
                         {oSPAttribut.IsMixedModeLookup = bool.Parse(IsMixedModeLookupAttribute.Value);}
                     }
-                    oXmlElementAtt.SetAttribute("ITEMID", oSPItem.ItemID.ToString());
+                    oXmlElementAtt.SetAttribute("ITEMID", oSPItem.ItemID);
                     oXmlElementAtt.SetAttribute("ITEMNAME", oSPItem.Name);
                     // Name is overwritten with the unique name, and PATH falls back to "0" when
                     // the metadata has none.
                     oXmlElementAtt.SetAttribute("Name", oSPAttribut.UNIQNAME);
-                    oXmlElementAtt.SetAttribute("PATH", oSPAttribut.PATH != null ? oSPAttribut.PATH.ToString() : "0");
+                    oXmlElementAtt.SetAttribute("PATH", oSPAttribut.PATH != null ? oSPAttribut.PATH : "0");
                 }
             }
 
@@ -235,45 +235,44 @@ namespace JALVAVEL.QueryEngine
             string dest = string.Empty;
             string sou = string.Empty;
             foreach (
-                XmlElement oHmlElementRel in _oXmlDocument.DocumentElement.SelectNodes("Relations/Relation"))
+                XmlElement oXmlElementRel in _oXmlDocument.DocumentElement.SelectNodes("Relations/Relation"))
             {
-                idRel = oHmlElementRel.GetAttributeNode("ID").Value;
+                idRel = oXmlElementRel.GetAttributeNode("ID").Value;
                 // Source and destination UniqIDs must match an item type declared above, or a
                 // KeyNotFoundException is raised.
                 dest =
                     DataPileHelper.Instance.GetSourceTable(
                         Convert.ToInt32(
-                            itypeDic[oHmlElementRel.GetAttributeNode("Destination_UniqID").Value].GetAttributeNode("ItemID").
+                            itypeDic[oXmlElementRel.GetAttributeNode("Destination_UniqID").Value].GetAttributeNode("ItemID").
                                 Value));
                 sou =
                     DataPileHelper.Instance.GetSourceTable(
                         Convert.ToInt32(
-                            itypeDic[oHmlElementRel.GetAttributeNode("Source_UniqID").Value].GetAttributeNode("ItemID").
+                            itypeDic[oXmlElementRel.GetAttributeNode("Source_UniqID").Value].GetAttributeNode("ItemID").
                                 Value));
                 if (idRel.Equals("E"))
                 {
                     // Takes the first relationship found between the two item types; with none the
                     // ID is null and the check below reports it.
                     idRel = DataPileHelper.Instance.GetSourceDestRelation(
-                        itypeDic[oHmlElementRel.GetAttributeNode("Source_UniqID").Value].GetAttributeNode("ItemID").Value,
-                        itypeDic[oHmlElementRel.GetAttributeNode("Destination_UniqID").Value].GetAttributeNode("ItemID").Value).Select(x => x.ID).FirstOrDefault();
+                        itypeDic[oXmlElementRel.GetAttributeNode("Source_UniqID").Value].GetAttributeNode("ItemID").Value,
+                        itypeDic[oXmlElementRel.GetAttributeNode("Destination_UniqID").Value].GetAttributeNode("ItemID").Value).Select(x => x.ID).FirstOrDefault();
                     if (string.IsNullOrEmpty(idRel) || idRel.Equals("0"))
                     {
                         throw new SPQueryBuilderExption(" : No relationship exists between Item Type  " + sou + ":" +
                                                         dest + " cannot found");
                     }
-                    oHmlElementRel.SetAttribute("ID", idRel);
+                    oXmlElementRel.SetAttribute("ID", idRel);
                 }
                 oSPSourceDest = DataPileHelper.Instance.GetSourceDestByID(idRel);
-                oHmlElementRel.SetAttribute("Destination_Value", dest);
-                oHmlElementRel.SetAttribute("Source_Value", sou);
-                oHmlElementRel.SetAttribute("Relation_Value", oSPSourceDest.PATH.ToString());
+                oXmlElementRel.SetAttribute("Destination_Value", dest);
+                oXmlElementRel.SetAttribute("Source_Value", sou);
+                oXmlElementRel.SetAttribute("Relation_Value", oSPSourceDest.PATH);
                 // These repeat the lookups above and write the same values again.
-                oHmlElementRel.SetAttribute("Destination_Value", DataPileHelper.Instance.GetSourceTable(Convert.ToInt32(itypeDic[oHmlElementRel.GetAttributeNode("Destination_UniqID").Value].GetAttributeNode("ItemID").Value)));
-                oHmlElementRel.SetAttribute("Source_Value", DataPileHelper.Instance.GetSourceTable(Convert.ToInt32(itypeDic[oHmlElementRel.GetAttributeNode("Source_UniqID").Value].GetAttributeNode("ItemID").Value)));
-                oHmlElementRel.SetAttribute("Rel_Type", oSPSourceDest.Rel_Type);
+                oXmlElementRel.SetAttribute("Destination_Value", DataPileHelper.Instance.GetSourceTable(Convert.ToInt32(itypeDic[oXmlElementRel.GetAttributeNode("Destination_UniqID").Value].GetAttributeNode("ItemID").Value)));
+                oXmlElementRel.SetAttribute("Source_Value", DataPileHelper.Instance.GetSourceTable(Convert.ToInt32(itypeDic[oXmlElementRel.GetAttributeNode("Source_UniqID").Value].GetAttributeNode("ItemID").Value)));
+                oXmlElementRel.SetAttribute("Rel_Type", oSPSourceDest.Rel_Type);
             }
-            itypeDic = null;
         }
 
         #region IDisposable Members
