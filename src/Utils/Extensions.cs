@@ -39,7 +39,7 @@ namespace JALVAVEL.QueryEngine.Utils
 
         private static string GetDistinctFilter(SPFilter filter, string columnSql, FilterAttributeType filterAttributeType)
         {
-            var isSQServer = SqlExecuter.Instance.ConnectionInfo.DBMS == DatabaseType.SQLServer;
+            var isSqlServer = SqlExecuter.Instance.ConnectionInfo.DBMS == DatabaseType.SQLServer;
             var result = string.Empty;
             var itemList = string.Empty;
             var nullFilter = string.Empty;
@@ -50,7 +50,7 @@ namespace JALVAVEL.QueryEngine.Utils
             {
                 foreach (var item in filter.DistinctFilter)
                 {
-                    if (item.ToString().ToUpper().Equals("[NULL]"))
+                    if (item.ToString().ToUpper().Equals(SPFilter.DistinctFilterNullValue))
                     {
                         nullCompleteFilter = FieldFilterExchange(columnSql, new SPFieldFilter(false, SPFilterOperator.IsNull, string.Empty), filterAttributeType);
                     }
@@ -79,7 +79,7 @@ namespace JALVAVEL.QueryEngine.Utils
                         else
                         {
                             var itemValue = SingleQuotesHandle(item);
-                            if (isSQServer)
+                            if (isSqlServer)
                             {
                                 itemList = itemList + "N'" + itemValue + "' , ";
                             }
@@ -246,7 +246,7 @@ namespace JALVAVEL.QueryEngine.Utils
 
         private static string FieldFilterExchange(string sFieldName, SPFieldFilter oSPFieldFilter, FilterAttributeType filterAttributeType)
         {
-            var isSQServer = SqlExecuter.Instance.ConnectionInfo.DBMS == DatabaseType.SQLServer;
+            var isSqlServer = SqlExecuter.Instance.ConnectionInfo.DBMS == DatabaseType.SQLServer;
 
             ////Its must to remove duplicate when passing obj as its a parameter
             var oldValue = oSPFieldFilter.value;
@@ -329,7 +329,7 @@ namespace JALVAVEL.QueryEngine.Utils
                 case SPFilterOperator.Contains:
                     if (!string.IsNullOrEmpty(oSPFieldFilter.value))
                     {
-                        if (isSQServer)
+                        if (isSqlServer)
                         {
                             sExchangedField = "UPPER(RTRIM(" + sFieldName + ")) LIKE N'%" + oSPFieldFilter.value.TrimEnd().ToUpper() + "%' ";
                         }
@@ -344,7 +344,7 @@ namespace JALVAVEL.QueryEngine.Utils
                 case SPFilterOperator.DoesNotContain:
                     if (!string.IsNullOrEmpty(oSPFieldFilter.value))
                     {
-                        if (isSQServer)
+                        if (isSqlServer)
                         {
                             sExchangedField = "(UPPER(RTRIM(" + sFieldName + ")) NOT LIKE N'%" + oSPFieldFilter.value.TrimEnd().ToUpper() + "%' OR " + sFieldName + " IS NULL)";
                         }
@@ -359,7 +359,7 @@ namespace JALVAVEL.QueryEngine.Utils
                 case SPFilterOperator.EndsWith:
                     if (!string.IsNullOrEmpty(oSPFieldFilter.value))
                     {
-                        if (isSQServer)
+                        if (isSqlServer)
                         {
                             sExchangedField = "UPPER(RTRIM(" + sFieldName + ")) LIKE N'%" + oSPFieldFilter.value.TrimEnd().ToUpper() + "' ";
                         }
@@ -384,7 +384,7 @@ namespace JALVAVEL.QueryEngine.Utils
                         }
                         else
                         {
-                            if (isSQServer)
+                            if (isSqlServer)
                             {
                                 sExchangedField = "UPPER(RTRIM(" + sFieldName + ")) = N'" + oSPFieldFilter.value.TrimEnd().ToUpper() + "' ";
                             }
@@ -410,7 +410,7 @@ namespace JALVAVEL.QueryEngine.Utils
                         }
                         else
                         {
-                            if (isSQServer)
+                            if (isSqlServer)
                             {
                                 sExchangedField = "UPPER(RTRIM(" + sFieldName + ")) > N'" + oSPFieldFilter.value.TrimEnd().ToUpper() + "' ";
                             }
@@ -436,7 +436,7 @@ namespace JALVAVEL.QueryEngine.Utils
                         }
                         else
                         {
-                            if (isSQServer)
+                            if (isSqlServer)
                             {
                                 sExchangedField = "UPPER(RTRIM(" + sFieldName + ")) >= N'" + oSPFieldFilter.value.TrimEnd().ToUpper() + "' ";
                             }
@@ -462,7 +462,7 @@ namespace JALVAVEL.QueryEngine.Utils
                         }
                         else
                         {
-                            if (isSQServer)
+                            if (isSqlServer)
                             {
                                 sExchangedField = "UPPER(RTRIM(" + sFieldName + ")) < N'" + oSPFieldFilter.value.TrimEnd().ToUpper() + "' ";
                             }
@@ -488,7 +488,7 @@ namespace JALVAVEL.QueryEngine.Utils
                         }
                         else
                         {
-                            if (isSQServer)
+                            if (isSqlServer)
                             {
                                 sExchangedField = "UPPER(RTRIM(" + sFieldName + ")) <= N'" + oSPFieldFilter.value.TrimEnd().ToUpper() + "' ";
                             }
@@ -514,7 +514,7 @@ namespace JALVAVEL.QueryEngine.Utils
                         }
                         else
                         {
-                            if (isSQServer)
+                            if (isSqlServer)
                             {
                                 sExchangedField = "(UPPER(RTRIM(" + sFieldName + ")) <> N'" + oSPFieldFilter.value.TrimEnd().ToUpper() + "' OR UPPER(RTRIM(" + sFieldName + ")) IS NULL)";
                             }
@@ -530,7 +530,7 @@ namespace JALVAVEL.QueryEngine.Utils
                 case SPFilterOperator.StartsWith:
                     if (!string.IsNullOrEmpty(oSPFieldFilter.value))
                     {
-                        if (isSQServer)
+                        if (isSqlServer)
                         {
                             sExchangedField = "UPPER(RTRIM(" + sFieldName + ")) LIKE N'" + oSPFieldFilter.value.TrimEnd().ToUpper() + "%' ";
                         }
@@ -621,28 +621,28 @@ namespace JALVAVEL.QueryEngine.Utils
                     }
                     else
                     {
-                        sFilter = string.Format(" UPPER(RTRIM({0})) {1} CONVERT(DATE,'{2}/{3}/{4}',101)", sFieldName, sOperator, dFilter.Month.ToString().PadLeft(2, '0'), dFilter.Day.ToString().PadLeft(2, '0'), dFilter.Year.ToString());
+                        sFilter = string.Format(" UPPER(RTRIM({0})) {1} CONVERT(DATE,'{2}/{3}/{4}',101)", sFieldName, sOperator, dFilter.Month.ToString().PadLeft(2, '0'), dFilter.Day.ToString().PadLeft(2, '0'), dFilter.Year);
                     }
                     break;
                 case DatabaseType.OLEDB:
                     if (string.IsNullOrEmpty(sFieldName))
                     {
-                        sFilter = string.Format(" CONVERT(DATE,'{0}/{1}/{2}',101)", dFilter.Month.ToString().PadLeft(2, '0'), dFilter.Day.ToString().PadLeft(2, '0'), dFilter.Year.ToString());
+                        sFilter = string.Format(" CONVERT(DATE,'{0}/{1}/{2}',101)", dFilter.Month.ToString().PadLeft(2, '0'), dFilter.Day.ToString().PadLeft(2, '0'), dFilter.Year);
                     }
                     else
                     {
-                        sFilter = string.Format(" UPPER(RTRIM({0})) {1} CONVERT(DATE,'{2}/{3}/{4}',101)", sFieldName, sOperator, dFilter.Month.ToString().PadLeft(2, '0'), dFilter.Day.ToString().PadLeft(2, '0'), dFilter.Year.ToString());
+                        sFilter = string.Format(" UPPER(RTRIM({0})) {1} CONVERT(DATE,'{2}/{3}/{4}',101)", sFieldName, sOperator, dFilter.Month.ToString().PadLeft(2, '0'), dFilter.Day.ToString().PadLeft(2, '0'), dFilter.Year);
                     }
                     break;
                 case DatabaseType.Oracle:
                 case DatabaseType.SAPDB:
                     if (string.IsNullOrEmpty(sFieldName))
                     {
-                        sFilter = string.Format(" TO_DATE('{0}-{1}-{2}','dd-mm-yyyy')", dFilter.Day.ToString().PadLeft(2, '0'), dFilter.Month.ToString().PadLeft(2, '0'), dFilter.Year.ToString());
+                        sFilter = string.Format(" TO_DATE('{0}-{1}-{2}','dd-mm-yyyy')", dFilter.Day.ToString().PadLeft(2, '0'), dFilter.Month.ToString().PadLeft(2, '0'), dFilter.Year);
                     }
                     else
                     {
-                        sFilter = string.Format(" TRUNC({0}) {1} TO_DATE('{2}-{3}-{4}','dd-mm-yyyy')", sFieldName, sOperator, dFilter.Day.ToString().PadLeft(2, '0'), dFilter.Month.ToString().PadLeft(2, '0'), dFilter.Year.ToString());
+                        sFilter = string.Format(" TRUNC({0}) {1} TO_DATE('{2}-{3}-{4}','dd-mm-yyyy')", sFieldName, sOperator, dFilter.Day.ToString().PadLeft(2, '0'), dFilter.Month.ToString().PadLeft(2, '0'), dFilter.Year);
                     }
                     break;
                 case DatabaseType.SQLite:
